@@ -1,0 +1,4 @@
+namespace ExperiScope
+{
+    public enum CommandType { Marking, Pointing, Gesture, Mental, Visual, Homing, Crossing, TimeOut }
+}
