@@ -24,7 +24,7 @@ namespace ExperiScope
             Hyperlink, NotDown, bbMarking, bbMarkingDown
         };
         public Line StretchyLine;
-        private State state;
+        private ExperiScope.State state;
         private List<Line> linesDrawn;
         private int shiftVal;
         private MouseButtons mouseDown;
@@ -36,7 +36,7 @@ namespace ExperiScope
             get { return currVertLine; }
             set { currVertLine = value; }
         }
-        public State CurrState
+        public ExperiScope.State CurrState
         {
             get { return state; }
             set { state = value; }
@@ -71,7 +71,7 @@ namespace ExperiScope
         }
         public GridState()
         {
-            state = State.Idle;
+            state = ExperiScope.State.Idle;
             currentlyDraggedIcon = null;
             eventToRemove = null;
             StretchyLine = new Line(new PointF(-1, -1), new PointF(-1, -1), Color.Black, false);

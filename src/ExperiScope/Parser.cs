@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using System.Text;
-using System.Windows.Forms.TreeListView;
 using System.Windows.Forms;
 using System.IO;
 using System.Xml;

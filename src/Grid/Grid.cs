@@ -72,9 +72,7 @@ namespace ExperiScope {
             stream.Close();
 
             //load cursor and Delete
-            IntPtr handle = LoadCursorFromFile(filename);
-
-            Cursor returnCursor = new Cursor(handle);
+            Cursor returnCursor = new Cursor(filename);
             fInfo.Delete();
 
             return returnCursor;
