@@ -80,11 +80,10 @@ namespace ExperiScope
 			// will be non-null if this node is a pattern node
 			if(node.Data != null)
 			{
-				writer.Write(node.Data.Pattern);
-
 				// will be non-null when this node has event data
 				if (node.Data.ID != null)
 				{
+					writer.Write(node.Data.Pattern);
 					writer.Write("\t" + node.Data.ID);
 
 					foreach(string category in node.Data.Categories)

@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ExperiScope.Tests
+{
+    public class TreeTests
+    {
+        [Fact]
+        public void ImportGroupsTrialsIntoPatternsUnderTheirCategories()
+        {
+            string structure = Path.Combine(Helpers.TempFolder(), "structure.xml");
+            TaxonomyWindow window = Helpers.Import(Helpers.Data, structure);
+            FileTree tree = window.Tree;
+
+            FileTreeNode menu = Helpers.Find(tree.Items, "menu");
+            Assert.Equal(5, menu.Frequency);
+            Assert.Equal(2, Helpers.Find(tree.Items, "palette").Frequency);
+            FileTreeNode correct = Helpers.Find(menu.Items, "marking", "correct");
+            FileTreeNode pattern = (FileTreeNode)correct.Items[0];
+            Assert.Equal(3, pattern.Frequency);
+            Assert.Equal(75.0, pattern.Percent, 2);
+            Assert.Equal(1250, pattern.Duration, 0);
+            Assert.Equal("user 2", Helpers.Find(pattern.Items, "user=2").Items[0].Text);
+            Assert.Equal(1, ((FileTreeNode)Helpers.Find(menu.Items, "marking", "error").Items[0]).Frequency);
+            Assert.True(File.Exists(structure));
+        }
+
+        [Fact]
+        public void OpenRebuildsTheSameTreeFromTheStructureFile()
+        {
+            string structure = Path.Combine(Helpers.TempFolder(), "structure.xml");
+            TaxonomyWindow imported = Helpers.Import(Helpers.Data, structure);
+            TaxonomyWindow window = new TaxonomyWindow();
+            FileTree tree = new FileTree(window, structure);
+            window.addFileTree(tree);
+            tree.SaveFileLocation = structure;
+            tree.processWithStructureFile();
+
+            Assert.Equal(Describe(imported.Tree.Items), Describe(tree.Items));
+        }
+
+        private static string Describe(TreeListViewItemCollection nodes)
+        {
+            StringBuilder text = new StringBuilder();
+            foreach (FileTreeNode node in nodes)
+                text.Append(node.Text + " " + node.Frequency + " " + node.Duration.ToString("N0") + " (" + Describe(node.Items) + ")");
+            return text.ToString();
+        }
+
+        [Fact]
+        public void ExportWritesOneTabSeparatedLinePerLog()
+        {
+            TaxonomyWindow window = Helpers.Import(Helpers.Data, Path.Combine(Helpers.TempFolder(), "s.xml"));
+            MemoryStream stream = new MemoryStream();
+            new Tabulator(window.Tree).writeTabs(stream);
+            string[] lines = Encoding.UTF8.GetString(stream.ToArray()).TrimEnd('\n').Split('\n');
+
+            Assert.Equal("Pattern\tID\tCategory 1\tCategory 2\tCategory 3\tFrequency\tDuration\tStd Dev" +
+                "\tTime 1\tTime 2\tTime 3\tTime 4\tTime 5\tTime 6\tTime 7\tIs Error", lines[0]);
+            Assert.Equal(8, lines.Length);
+            Assert.Contains("kpkvlrrv\t2\tmenu\tmarking\tcorrect\t1\t1400\t150\t0\t350\t250\t450\t200\t150\t0\t0", lines);
+        }
+    }
+}
