@@ -70,8 +70,11 @@ namespace ExperiScope
 		public void save(Grid grid)
 		{
 			// if the FileName isn't set, then show the dialog/save as
-			if(grid.Data.FileName == null)
-				ShowDialog(grid.Diagram);
+			if(grid.Data.FileName == "")
+			{
+				ShowDialog(grid);
+				return;
+			}
 
 			// create the writer
 			XmlTextWriter writer = new XmlTextWriter(grid.Data.FileName, Encoding.ASCII);

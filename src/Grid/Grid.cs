@@ -488,6 +488,7 @@ namespace ExperiScope {
             
 			// check if mouseDown is within bounds
 			if (e.X >= (this.Width - 5) || e.Y >= snapY(this.Height) - 5) {
+				state.MouseState = e.Button;
 				return;
 			}
 

@@ -164,6 +164,8 @@ namespace ExperiScope
                 if (mouseDown == MouseButtons.Right)
                     this.ContextMenu.Show(this, new Point(e.X, e.Y));
             }
+            if (container.GridState.CurrentlyDraggedIcon == this && e.Button == MouseButtons.Left)
+                container.addIcon(this, true);
             container.GridState.CurrentlyDraggedIcon = null;
         }
 
