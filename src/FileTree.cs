@@ -337,6 +337,9 @@ namespace ExperiScope {
                 case SortType.stdDev:
                     nodes.Comparer = new StdDevComparer();
                     break;
+                case SortType.pattern:
+                    nodes.Comparer = new StrComparer();
+                    break;
                 default:
                     break;
             }
@@ -873,7 +876,7 @@ namespace ExperiScope {
         void insert_Click(object sender, EventArgs e)
         {
             FileTreeNode newNode = new FileTreeNode("New Directory", null, "New Directory");
-            moveNode(newNode, SelectedNode);
+            moveNode(newNode, nodeToSort);
 
         }
     }

@@ -16,12 +16,12 @@ namespace ExperiScope.Tests
             FileTree tree = window.Tree;
 
             FileTreeNode menu = Helpers.Find(tree.Items, "menu");
-            Assert.Equal(5, menu.Frequency);
+            Assert.Equal(6, menu.Frequency);
             Assert.Equal(2, Helpers.Find(tree.Items, "palette").Frequency);
             FileTreeNode correct = Helpers.Find(menu.Items, "marking", "correct");
             FileTreeNode pattern = (FileTreeNode)correct.Items[0];
             Assert.Equal(3, pattern.Frequency);
-            Assert.Equal(75.0, pattern.Percent, 2);
+            Assert.Equal(60.0, pattern.Percent, 2);
             Assert.Equal(1250, pattern.Duration, 0);
             Assert.Equal("user 2", Helpers.Find(pattern.Items, "user=2").Items[0].Text);
             Assert.Equal(1, ((FileTreeNode)Helpers.Find(menu.Items, "marking", "error").Items[0]).Frequency);
@@ -60,7 +60,7 @@ namespace ExperiScope.Tests
 
             Assert.Equal("Pattern\tID\tCategory 1\tCategory 2\tCategory 3\tFrequency\tDuration\tStd Dev" +
                 "\tTime 1\tTime 2\tTime 3\tTime 4\tTime 5\tTime 6\tTime 7\tIs Error", lines[0]);
-            Assert.Equal(8, lines.Length);
+            Assert.Equal(9, lines.Length);
             Assert.Contains("kpkvlrrv\t2\tmenu\tmarking\tcorrect\t1\t1400\t150\t0\t350\t250\t450\t200\t150\t0\t0", lines);
         }
     }

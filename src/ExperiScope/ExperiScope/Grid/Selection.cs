@@ -66,6 +66,7 @@ namespace ExperiScope
             lines.Clear();
             icons.Clear();
             size = Size.Empty;
+            allowDraw = false;
         }
 
         public bool isEmpty()
