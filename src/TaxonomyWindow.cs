@@ -65,6 +65,7 @@ namespace ExperiScope
             printerUtility = new PrinterUtility();
             ToolBox.toolBox.Location = new Point(900, 60);
             ToolBox.toolBox.Width = 35;
+            Controls.Add(ToolBox.toolBox);
             Size = new Size(DEFAULT_WIDTH, DEFAULT_HEIGHT);
             Text = "ExperiScope";
             initializeMenus();
