@@ -70,5 +70,54 @@ namespace ExperiScope.Tests
         {
             return type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(target, args);
         }
+
+        public static object Get(object target, string field)
+        {
+            return target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+        }
+
+        /// <summary>A click on a menu item of the main window, by its handler.</summary>
+        public static void Menu(TaxonomyWindow window, string handler)
+        {
+            Call(window, typeof(TaxonomyWindow), handler, null, EventArgs.Empty);
+        }
+
+        /// <summary>A click on the drawing toolbar's button number index.</summary>
+        public static void Tool(int index)
+        {
+            DrawingToolBar bar = DrawingToolBar.ToolBar;
+            Call(bar, typeof(DrawingToolBar), "DrawingToolBar_ItemClicked", bar, new ToolStripItemClickedEventArgs(bar.Items[index]));
+        }
+
+        public static void Mouse(Control control, Type type, string handler, MouseButtons button, int x, int y)
+        {
+            Call(control, type, handler, new MouseEventArgs(button, 1, x, y, 0));
+        }
+
+        /// <summary>Presses a button of the mouse at from, moves it to to and lets go.</summary>
+        public static void Drag(Grid grid, MouseButtons button, int fromX, int fromY, int toX, int toY)
+        {
+            Mouse(grid, typeof(Grid), "OnMouseDown", button, fromX, fromY);
+            Mouse(grid, typeof(Grid), "OnMouseMove", button, toX, toY);
+            Mouse(grid, typeof(Grid), "OnMouseUp", button, toX, toY);
+        }
+
+        /// <summary>View > Add Diagram > Single Handed, then three lines and a pointing icon drawn with the toolbar.</summary>
+        public static Grid DrawnGrid(TaxonomyWindow window)
+        {
+            Menu(window, "menuOneHanded_Click");
+            Grid grid = ((Diagram)window.diagrams[window.diagrams.Count - 1]).Grids[0];
+            Tool(0);
+            Drag(grid, MouseButtons.Left, 56, 90, 126, 90);
+            Drag(grid, MouseButtons.Left, 126, 90, 126, 60);
+            Drag(grid, MouseButtons.Left, 126, 60, 196, 60);
+            Tool(9);
+            Mouse(grid, typeof(Grid), "OnMouseMove", MouseButtons.None, 90, 88);
+            Mouse(grid, typeof(Grid), "OnMouseMove", MouseButtons.None, 91, 88);
+            ActionIcon icon = grid.GridState.CurrentlyDraggedIcon;
+            Mouse(icon, typeof(Control), "OnMouseDown", MouseButtons.Left, 8, 8);
+            Tool(0);
+            return grid;
+        }
     }
 }

@@ -1,0 +1,99 @@
+using System.Drawing;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ExperiScope.Tests
+{
+    public class GridTests
+    {
+        [Fact]
+        public void AddDiagramOpensAnEmptySingleOrTwoHandedGrid()
+        {
+            TaxonomyWindow window = new TaxonomyWindow();
+            window.Show();
+            Helpers.Menu(window, "menuOneHanded_Click");
+            Helpers.Menu(window, "menuTwoHanded_Click");
+
+            Grid single = ((Diagram)window.diagrams[0]).Grids[0];
+            Assert.False(single is TwoHandedGrid);
+            Assert.Equal("Click To Set Title", single.Title);
+            Assert.Equal("Click To Set Category", single.CategoryLabel.Text);
+            Assert.Equal(0, single.Lines.Count);
+            Assert.True(((Diagram)window.diagrams[1]).Grids[0] is TwoHandedGrid);
+        }
+
+        [Fact]
+        public void ToolsDrawLinesPlaceIconsOnTheirLineAndWriteEvents()
+        {
+            TaxonomyWindow window = new TaxonomyWindow();
+            window.Show();
+            Grid grid = Helpers.DrawnGrid(window);
+
+            Assert.Equal(3, grid.Lines.Count);
+            Assert.Equal(new PointF(56, 90), grid.Lines[0].StartPoint);
+            Assert.Equal(new PointF(126, 90), grid.Lines[0].EndPoint);
+            ActionIcon icon = Assert.Single(grid.Icons);
+            Assert.Equal("pointing", icon.Name);
+            Assert.Same(grid.Lines[0], icon.Connector);
+            Assert.Contains(icon, grid.Lines[0].Icons.ToArray());
+
+            Helpers.Tool(2);
+            Helpers.Mouse(grid, typeof(Grid), "OnMouseDown", MouseButtons.Left, 300, 50);
+            Assert.Equal("New Event", grid.SpecialEvents[0].Text);
+            Helpers.Tool(0);
+        }
+
+        [Fact]
+        public void RightDragSelectsAndDeleteRemovesTheSelection()
+        {
+            TaxonomyWindow window = new TaxonomyWindow();
+            window.Show();
+            Grid grid = Helpers.DrawnGrid(window);
+            ActionIcon icon = grid.Icons[0];
+
+            // dragged up and left, round the first two lines and the icon only
+            Helpers.Drag(grid, MouseButtons.Right, 130, 95, 40, 50);
+            Helpers.Call(grid, typeof(Grid), "OnKeyDown", new KeyEventArgs(Keys.Delete));
+
+            Line left = Assert.Single(grid.Lines.Lines);
+            Assert.Equal(196, left.EndPoint.X);
+            Assert.Empty(grid.Icons);
+            Assert.False(grid.Controls.Contains(icon));
+        }
+
+        [Fact]
+        public void DraggingInsideTheSelectionMovesItSnappedWithTheIcon()
+        {
+            TaxonomyWindow window = new TaxonomyWindow();
+            window.Show();
+            Grid grid = Helpers.DrawnGrid(window);
+            Point icon = grid.Icons[0].Location;
+
+            Helpers.Drag(grid, MouseButtons.Right, 40, 50, 220, 100);
+            Helpers.Drag(grid, MouseButtons.Left, 100, 75, 128, 75);
+
+            Assert.Equal(new PointF(84, 90), grid.Lines[0].StartPoint);
+            Assert.Equal(new PointF(224, 60), grid.Lines[2].EndPoint);
+            Assert.Equal(new Point(icon.X + 28, icon.Y), grid.Icons[0].Location);
+        }
+
+        [Fact]
+        public void DraggingTheRightEdgeResizesTheGridAndMovesItsKey()
+        {
+            TaxonomyWindow window = new TaxonomyWindow();
+            window.Show();
+            Helpers.Menu(window, "menuOneHanded_Click");
+            Grid grid = ((Diagram)window.diagrams[0]).Grids[0];
+
+            // the edge follows the mouse as long as each move stays near it
+            Helpers.Mouse(grid, typeof(Grid), "OnMouseMove", MouseButtons.None, 998, 60);
+            Helpers.Mouse(grid, typeof(Grid), "OnMouseDown", MouseButtons.Left, 998, 60);
+            for (int x = 1002; x <= 1200; x += 2)
+                Helpers.Mouse(grid, typeof(Grid), "OnMouseMove", MouseButtons.Left, x, 60);
+            Helpers.Mouse(grid, typeof(Grid), "OnMouseUp", MouseButtons.Left, 1200, 60);
+
+            Assert.Equal(1200, grid.Width);
+            Assert.Equal(grid.Right + 10, grid.DeviceKey.Left);
+        }
+    }
+}
