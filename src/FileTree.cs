@@ -566,6 +566,7 @@ namespace ExperiScope {
             r.WhitespaceHandling = WhitespaceHandling.None;
             r.ReadToFollowing("user");
             writer.WriteNode(r, true);
+            r.Close();
         }
         
         //write the structure file

@@ -1,0 +1,127 @@
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ExperiScope.Tests
+{
+    public class DiagramTests
+    {
+        private static TaxonomyWindow Imported()
+        {
+            return Helpers.Import(Helpers.Data, Path.Combine(Helpers.TempFolder(), "structure.xml"));
+        }
+
+        [Fact]
+        public void ViewingAPatternDrawsItsDevicesLinesIconsEventsAndSpeedGraph()
+        {
+            TaxonomyWindow window = Imported();
+            FileTreeNode pattern = Helpers.Find(window.Tree.Items, "menu", "marking", "correct", "kpkvlrrv");
+            pattern.selectAndView(window, new Diagram(), false);
+
+            Grid grid = Assert.Single(pattern.GridsShown);
+            Assert.False(grid is TwoHandedGrid);
+            Assert.Contains(grid.Diagram, window.diagrams.ToArray());
+            Assert.Equal("kpkvlrrv", grid.Title);
+            Assert.Equal("pen", Assert.Single(grid.Devices).Name);
+            Assert.True(grid.Lines.Count >= 6);
+            Assert.Equal(new[] { "pointing", "marking" }, new[] { grid.Icons[0].Name, grid.Icons[1].Name });
+            Assert.Single(grid.SpeedGraphs);
+            Assert.Same(pattern, grid.Data.MatchingNode);
+
+            FileTreeNode error = (FileTreeNode)Helpers.Find(window.Tree.Items, "menu", "marking", "error").Items[0];
+            error.selectAndView(window, new Diagram(), false);
+            Assert.Equal("wrong item", error.GridsShown[0].SpecialEvents[0].Text);
+
+            FileTreeNode twoHanded = Helpers.Find(window.Tree.Items, "palette", "toolglass", "correct", "kk2hrr");
+            twoHanded.selectAndView(window, new Diagram(), false);
+            Grid two = twoHanded.GridsShown[0];
+            Assert.True(two is TwoHandedGrid);
+            Assert.Equal(2, two.Devices.Count);
+            Assert.Contains(two.Lines.Lines, line => line is TwoHandedLine);
+        }
+
+        [Fact]
+        public void ClosingADiagramLetsItsNodeOpenItAnew()
+        {
+            TaxonomyWindow window = Imported();
+            FileTreeNode log = (FileTreeNode)Helpers.Find(window.Tree.Items, "menu", "marking", "correct", "kpkvlrrv", "user=1").Items[0];
+            log.selectAndView(window, new Diagram(), false);
+            Grid first = log.GridsShown[0];
+            log.selectAndView(window, new Diagram(), false);
+            Assert.Same(first, Assert.Single(log.GridsShown));
+
+            first.Diagram.Close();
+            Assert.Empty(log.GridsShown);
+            Assert.DoesNotContain(first.Diagram, window.diagrams.ToArray());
+            log.selectAndView(window, new Diagram(), false);
+            Assert.NotSame(first, Assert.Single(log.GridsShown));
+
+            // a diagram made before there is any tree
+            TaxonomyWindow empty = new TaxonomyWindow();
+            empty.Show();
+            Helpers.Menu(empty, "menuOneHanded_Click");
+            ((Diagram)empty.diagrams[0]).Close();
+            Assert.Empty(empty.diagrams);
+        }
+
+        [Fact]
+        public void ComparedTwoHandedLogsStackWithPolygonsBetweenAndPaintForPrinting()
+        {
+            TaxonomyWindow window = Imported();
+            FileTreeNode pattern = Helpers.Find(window.Tree.Items, "palette", "toolglass", "correct", "kk2hrr");
+            Diagram diagram = new Diagram();
+            foreach (string user in new[] { "user=1", "user=2" })
+                ((FileTreeNode)Helpers.Find(pattern.Items, user).Items[0]).selectAndView(window, diagram, true);
+
+            Assert.Equal(2, diagram.Grids.Count);
+            Grid top = diagram.Grids[0], bottom = diagram.Grids[1];
+            Assert.True(bottom.Top > top.Bottom);
+
+            Bitmap page = new Bitmap(1400, 700);
+            using (Graphics graphics = Graphics.FromImage(page))
+            {
+                graphics.Clear(Color.White);
+                diagram.paintTo(graphics, 0, 0, 1400);
+            }
+            // the first grid's title sits at the top of the page, the polygons fill the gap under it
+            int gapTop = 35 + top.Height, gapBottom = bottom.Top - top.Top + 35;
+            Assert.True(Count(page, Color.LightGray, gapTop, gapBottom) > 100);
+            Assert.True(Count(page, Color.LightBlue, 35, gapTop) > 100);
+            Assert.True(Count(page, Color.Red, gapBottom, page.Height) > 50);
+        }
+
+        private static int Count(Bitmap page, Color color, int fromY, int toY)
+        {
+            int count = 0;
+            for (int y = fromY; y < toY; y++)
+                for (int x = 0; x < page.Width; x++)
+                    if (page.GetPixel(x, y).ToArgb() == color.ToArgb())
+                        count++;
+            return count;
+        }
+
+        [Fact]
+        public void AligningShiftsAGridToTheRulerBarUntilAnotherToolIsClicked()
+        {
+            TaxonomyWindow window = new TaxonomyWindow();
+            window.Show();
+            Helpers.Menu(window, "menuOneHanded_Click");
+            Diagram diagram = (Diagram)window.diagrams[0];
+            Grid grid = diagram.Grids[0];
+
+            Helpers.Tool(4);
+            Helpers.Mouse(diagram.Ruler, typeof(Ruler), "OnMouseMove", MouseButtons.None, 200, 5);
+            Helpers.Mouse(diagram.Ruler, typeof(Ruler), "OnMouseDown", MouseButtons.Left, 200, 5);
+            Assert.Equal(197, diagram.StationaryAlignmentX);
+
+            // what a shift-click at x = 100 on the grid does
+            grid.alignTo(100);
+            Assert.Equal(197 - 98, grid.Left);
+
+            Helpers.Tool(0);
+            Assert.Equal(50, grid.Left);
+            Assert.Equal(-1, diagram.StationaryAlignmentX);
+        }
+    }
+}
