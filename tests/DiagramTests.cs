@@ -58,11 +58,19 @@ namespace ExperiScope.Tests
             Assert.NotSame(first, Assert.Single(log.GridsShown));
 
             // a diagram made before there is any tree
-            TaxonomyWindow empty = new TaxonomyWindow();
-            empty.Show();
-            Helpers.Menu(empty, "menuOneHanded_Click");
-            ((Diagram)empty.diagrams[0]).Close();
-            Assert.Empty(empty.diagrams);
+            FileTree tree = window.Tree;
+            Helpers.Set(window, "tree", null);
+            try
+            {
+                Helpers.Menu(window, "menuOneHanded_Click");
+                Diagram diagram = Helpers.LastDiagram;
+                diagram.Close();
+                Assert.DoesNotContain(diagram, window.diagrams.ToArray());
+            }
+            finally
+            {
+                Helpers.Set(window, "tree", tree);
+            }
         }
 
         [Fact]
@@ -104,10 +112,9 @@ namespace ExperiScope.Tests
         [Fact]
         public void AligningShiftsAGridToTheRulerBarUntilAnotherToolIsClicked()
         {
-            TaxonomyWindow window = new TaxonomyWindow();
-            window.Show();
+            TaxonomyWindow window = Helpers.Window;
             Helpers.Menu(window, "menuOneHanded_Click");
-            Diagram diagram = (Diagram)window.diagrams[0];
+            Diagram diagram = Helpers.LastDiagram;
             Grid grid = diagram.Grids[0];
 
             Helpers.Tool(4);

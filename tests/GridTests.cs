@@ -9,24 +9,22 @@ namespace ExperiScope.Tests
         [Fact]
         public void AddDiagramOpensAnEmptySingleOrTwoHandedGrid()
         {
-            TaxonomyWindow window = new TaxonomyWindow();
-            window.Show();
+            TaxonomyWindow window = Helpers.Window;
             Helpers.Menu(window, "menuOneHanded_Click");
+            Grid single = Helpers.LastDiagram.Grids[0];
             Helpers.Menu(window, "menuTwoHanded_Click");
 
-            Grid single = ((Diagram)window.diagrams[0]).Grids[0];
             Assert.False(single is TwoHandedGrid);
             Assert.Equal("Click To Set Title", single.Title);
             Assert.Equal("Click To Set Category", single.CategoryLabel.Text);
             Assert.Equal(0, single.Lines.Count);
-            Assert.True(((Diagram)window.diagrams[1]).Grids[0] is TwoHandedGrid);
+            Assert.True(Helpers.LastDiagram.Grids[0] is TwoHandedGrid);
         }
 
         [Fact]
         public void ToolsDrawLinesPlaceIconsOnTheirLineAndWriteEvents()
         {
-            TaxonomyWindow window = new TaxonomyWindow();
-            window.Show();
+            TaxonomyWindow window = Helpers.Window;
             Grid grid = Helpers.DrawnGrid(window);
 
             Assert.Equal(3, grid.Lines.Count);
@@ -46,8 +44,7 @@ namespace ExperiScope.Tests
         [Fact]
         public void RightDragSelectsAndDeleteRemovesTheSelection()
         {
-            TaxonomyWindow window = new TaxonomyWindow();
-            window.Show();
+            TaxonomyWindow window = Helpers.Window;
             Grid grid = Helpers.DrawnGrid(window);
             ActionIcon icon = grid.Icons[0];
 
@@ -64,8 +61,7 @@ namespace ExperiScope.Tests
         [Fact]
         public void DraggingInsideTheSelectionMovesItSnappedWithTheIcon()
         {
-            TaxonomyWindow window = new TaxonomyWindow();
-            window.Show();
+            TaxonomyWindow window = Helpers.Window;
             Grid grid = Helpers.DrawnGrid(window);
             Point icon = grid.Icons[0].Location;
 
@@ -80,10 +76,9 @@ namespace ExperiScope.Tests
         [Fact]
         public void DraggingTheRightEdgeResizesTheGridAndMovesItsKey()
         {
-            TaxonomyWindow window = new TaxonomyWindow();
-            window.Show();
+            TaxonomyWindow window = Helpers.Window;
             Helpers.Menu(window, "menuOneHanded_Click");
-            Grid grid = ((Diagram)window.diagrams[0]).Grids[0];
+            Grid grid = Helpers.LastDiagram.Grids[0];
 
             // the edge follows the mouse as long as each move stays near it
             Helpers.Mouse(grid, typeof(Grid), "OnMouseMove", MouseButtons.None, 998, 60);

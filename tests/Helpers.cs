@@ -18,11 +18,31 @@ namespace ExperiScope.Tests
             return folder;
         }
 
+        private static TaxonomyWindow window;
+
+        /// <summary>The main window, one for all tests as in the program.</summary>
+        public static TaxonomyWindow Window
+        {
+            get
+            {
+                if (window == null)
+                {
+                    window = new TaxonomyWindow();
+                    window.Show();
+                }
+                return window;
+            }
+        }
+
+        public static Diagram LastDiagram
+        {
+            get { return (Diagram)Window.diagrams[Window.diagrams.Count - 1]; }
+        }
+
         /// <summary>What File > Import does after its two dialogs.</summary>
         public static TaxonomyWindow Import(string folder, string structureFile)
         {
-            TaxonomyWindow window = new TaxonomyWindow();
-            window.Show();
+            TaxonomyWindow window = Window;
             FileTree tree = new FileTree(window, folder);
             Set(window, "tree", tree);
             window.addFileTree(tree);
@@ -106,7 +126,7 @@ namespace ExperiScope.Tests
         public static Grid DrawnGrid(TaxonomyWindow window)
         {
             Menu(window, "menuOneHanded_Click");
-            Grid grid = ((Diagram)window.diagrams[window.diagrams.Count - 1]).Grids[0];
+            Grid grid = LastDiagram.Grids[0];
             Tool(0);
             Drag(grid, MouseButtons.Left, 56, 90, 126, 90);
             Drag(grid, MouseButtons.Left, 126, 90, 126, 60);

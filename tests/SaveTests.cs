@@ -24,8 +24,7 @@ namespace ExperiScope.Tests
         [Fact]
         public void SavingANewDiagramAsksForAFileNameAndWritesItsGrid()
         {
-            TaxonomyWindow window = new TaxonomyWindow();
-            window.Show();
+            TaxonomyWindow window = Helpers.Window;
             Grid grid = Helpers.DrawnGrid(window);
             Helpers.Tool(2);
             Helpers.Mouse(grid, typeof(Grid), "OnMouseDown", MouseButtons.Left, 300, 50);

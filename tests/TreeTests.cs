@@ -32,14 +32,17 @@ namespace ExperiScope.Tests
         public void OpenRebuildsTheSameTreeFromTheStructureFile()
         {
             string structure = Path.Combine(Helpers.TempFolder(), "structure.xml");
-            TaxonomyWindow imported = Helpers.Import(Helpers.Data, structure);
-            TaxonomyWindow window = new TaxonomyWindow();
+            TaxonomyWindow window = Helpers.Import(Helpers.Data, structure);
+            string imported = Describe(window.Tree.Items);
+
+            // what File > Open does after its dialog
             FileTree tree = new FileTree(window, structure);
+            Helpers.Set(window, "tree", tree);
             window.addFileTree(tree);
             tree.SaveFileLocation = structure;
             tree.processWithStructureFile();
 
-            Assert.Equal(Describe(imported.Tree.Items), Describe(tree.Items));
+            Assert.Equal(imported, Describe(tree.Items));
         }
 
         private static string Describe(TreeListViewItemCollection nodes)

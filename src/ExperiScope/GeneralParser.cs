@@ -405,8 +405,8 @@ namespace ExperiScope
         {
             FileInfo[] filesInDir = directory.GetFiles();
 
-            window.ProgressDialog.ProgressBar.Minimum = 0;
-            window.ProgressDialog.ProgressBar.Maximum = filesInDir.Length;
+            window.ProgressDialog.BeginInvoke(new MethodInvoker(delegate { window.ProgressDialog.ProgressBar.Minimum = 0; }));
+            window.ProgressDialog.BeginInvoke(new MethodInvoker(delegate { window.ProgressDialog.ProgressBar.Maximum = filesInDir.Length; }));
 
             //cycle through each file in directory
             foreach (FileInfo f in filesInDir)
@@ -495,7 +495,7 @@ namespace ExperiScope
 
                         //average out all the instances of a pattern
                         enterAverage(itemHashing, Id, f.FullName, categories, events, graphValues, error, channels);
-                        this.window.ProgressDialog.ProgressBar.Increment(1);
+                        window.ProgressDialog.BeginInvoke(new MethodInvoker(delegate { window.ProgressDialog.ProgressBar.Increment(1); }));
                     }
                     reader.Close();
                 }
@@ -506,7 +506,7 @@ namespace ExperiScope
 
             //prcoesses all the information from the pattern
             window.Tree.Invoke(new FileTree.processfromData(window.Tree.processFromDataList), data.Values);
-            window.ProgressDialog.Close();
+            window.ProgressDialog.BeginInvoke(new MethodInvoker(window.ProgressDialog.Close));
         }
 
 

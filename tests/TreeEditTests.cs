@@ -1,0 +1,113 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ExperiScope.Tests
+{
+    public class TreeEditTests
+    {
+        private static FileTree Imported()
+        {
+            return Helpers.Import(Helpers.Data, Path.Combine(Helpers.TempFolder(), "structure.xml")).Tree;
+        }
+
+        /// <summary>Drags from and lets go over dest.</summary>
+        private static void Drop(FileTree tree, FileTreeNode from, FileTreeNode dest)
+        {
+            dest.EnsureVisible();
+            Rectangle bounds = dest.Bounds;
+            Point screen = tree.PointToScreen(new Point(bounds.X + 5, bounds.Y + bounds.Height / 2));
+            DragEventArgs drop = new DragEventArgs(new DataObject(from), 0, screen.X, screen.Y, DragDropEffects.All, DragDropEffects.Move);
+            Helpers.Call(tree, typeof(FileTree), "OnDragDrop", drop);
+        }
+
+        private static string Children(FileTreeNode node)
+        {
+            string text = "";
+            foreach (FileTreeNode child in node.Items)
+                text += child.Text + " ";
+            return text.Trim();
+        }
+
+        [Fact]
+        public void DroppingAPatternOnAPatternMergesThemAndOnACategoryMovesIt()
+        {
+            FileTree tree = Imported();
+            FileTreeNode correct = Helpers.Find(tree.Items, "menu", "marking", "correct");
+            FileTreeNode marking = Helpers.Find(correct.Items, "kpkvlrrv");
+
+            Drop(tree, Helpers.Find(correct.Items, "kpkvcrrv"), marking);
+            FileTreeNode merged = Helpers.Find(correct.Items, "Merged");
+            Assert.Equal(4, merged.Frequency);
+            Assert.Equal("kpkvlrrv kpkvcrrv", Children(merged));
+            Assert.Equal(80.0, merged.Percent, 2);
+
+            FileTreeNode error = Helpers.Find(tree.Items, "menu", "marking", "error");
+            FileTreeNode kcr = Helpers.Find(correct.Items, "kcr");
+            Drop(tree, kcr, error);
+            Assert.Same(error, kcr.Parent);
+            Assert.Equal(2, error.Frequency);
+
+            // a category never goes into its own subtree
+            FileTreeNode menu = Helpers.Find(tree.Items, "menu");
+            Drop(tree, menu, error);
+            Assert.Null(menu.Parent);
+        }
+
+        [Fact]
+        public void SortByOrdersTheRightClickedNodesChildren()
+        {
+            FileTree tree = Imported();
+            FileTreeNode correct = Helpers.Find(tree.Items, "menu", "marking", "correct");
+            Helpers.Set(tree, "nodeToSort", correct);
+            Helpers.Call(tree, typeof(FileTree), "duration_Click", null, EventArgs.Empty);
+            Assert.Equal("kcr kpkvcrrv kpkvlrrv", Children(correct));
+
+            Helpers.Set(tree, "nodeToSort", correct);
+            Helpers.Call(tree, typeof(FileTree), "frequency_Click", null, EventArgs.Empty);
+            Assert.Equal("kpkvlrrv kcr kpkvcrrv", Children(correct));
+
+            Helpers.Set(tree, "nodeToSort", correct);
+            Helpers.Call(tree, typeof(FileTree), "pattern_Click", null, EventArgs.Empty);
+            Assert.Equal("kcr kpkvcrrv kpkvlrrv", Children(correct));
+        }
+
+        [Fact]
+        public void InsertDirectoryAddsANewDirectoryUnderTheRightClickedNode()
+        {
+            FileTree tree = Imported();
+            FileTreeNode correct = Helpers.Find(tree.Items, "menu", "marking", "correct");
+            Helpers.Set(tree, "nodeToSort", correct);
+            Helpers.Call(tree, typeof(FileTree), "insert_Click", null, EventArgs.Empty);
+            Assert.False(Helpers.Find(correct.Items, "New Directory").IsFile);
+        }
+
+        [Fact]
+        public void HoveringANodeShowsItsFiguresInTheStatusStrip()
+        {
+            TaxonomyWindow window = Helpers.Import(Helpers.Data, Path.Combine(Helpers.TempFolder(), "s.xml"));
+            FileTreeNode palette = Helpers.Find(window.Tree.Items, "palette");
+            Helpers.Call(window.Tree, typeof(FileTree), "OnItemMouseHover", new ListViewItemMouseHoverEventArgs(palette));
+            Assert.Equal(" Pattern: palette  Duration (ms): 1,250 Percent: 25.00 Frequency: 2 Std_Dev: 50", window.StatusStrip.Items[0].Text);
+        }
+
+        [Fact]
+        public void PatternsUnderFivePercentGoUnderInfrequent()
+        {
+            string folder = Helpers.TempFolder();
+            string common = File.ReadAllText(Path.Combine(Helpers.Data, "menu_marking_user1.xml"));
+            for (int user = 1; user <= 20; user++)
+                File.WriteAllText(Path.Combine(folder, "common" + user + ".xml"), common.Replace("<user id=\"1\">", "<user id=\"" + user + "\">"));
+            File.Copy(Path.Combine(Helpers.Data, "menu_marking_user5.xml"), Path.Combine(folder, "rare.xml"));
+            FileTree tree = Helpers.Import(folder, Path.Combine(Helpers.TempFolder(), "s.xml")).Tree;
+
+            FileTreeNode correct = Helpers.Find(tree.Items, "menu", "marking", "correct");
+            Assert.Equal("kpkvlrrv infrequent", Children(correct));
+            FileTreeNode rare = Helpers.Find(correct.Items, "infrequent", "kcr");
+            Assert.True(rare.IsInfrequent);
+            Assert.Equal(100.0 / 21, rare.Percent, 2);
+        }
+    }
+}
