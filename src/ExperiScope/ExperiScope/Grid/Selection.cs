@@ -80,7 +80,7 @@ namespace ExperiScope
         public void collectItems()
         {
             Rectangle rect = Rectangle;
-            rect.Inflate(1, 1);
+            rect.Inflate(3, 3);
             foreach (Line line in grid.Lines)
                 if (rect.Contains(Point.Round(line.StartPoint)) && rect.Contains(Point.Round(line.EndPoint)))
                     lines.Add(line);
