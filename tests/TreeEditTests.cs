@@ -61,17 +61,16 @@ namespace ExperiScope.Tests
         {
             FileTree tree = Imported();
             FileTreeNode correct = Helpers.Find(tree.Items, "menu", "marking", "correct");
-            Helpers.Set(tree, "nodeToSort", correct);
-            Helpers.Call(tree, typeof(FileTree), "duration_Click", null, EventArgs.Empty);
-            Assert.Equal("kcr kpkvcrrv kpkvlrrv", Children(correct));
-
-            Helpers.Set(tree, "nodeToSort", correct);
-            Helpers.Call(tree, typeof(FileTree), "frequency_Click", null, EventArgs.Empty);
-            Assert.Equal("kpkvlrrv kcr kpkvcrrv", Children(correct));
-
-            Helpers.Set(tree, "nodeToSort", correct);
-            Helpers.Call(tree, typeof(FileTree), "pattern_Click", null, EventArgs.Empty);
-            Assert.Equal("kcr kpkvcrrv kpkvlrrv", Children(correct));
+            string[,] sorts = {
+                { "duration_Click", "kcr kpkvcrrv kpkvlrrv" },
+                { "frequency_Click", "kpkvlrrv kcr kpkvcrrv" },
+                { "pattern_Click", "kcr kpkvcrrv kpkvlrrv" } };
+            for (int i = 0; i < sorts.GetLength(0); i++)
+            {
+                Helpers.Set(tree, "nodeToSort", correct);
+                Helpers.Call(tree, typeof(FileTree), sorts[i, 0], null, EventArgs.Empty);
+                Assert.Equal(sorts[i, 1], Children(correct));
+            }
         }
 
         [Fact]
