@@ -18,12 +18,6 @@ namespace System.Windows.Forms
 
     public class TreeListViewEventArgs : EventArgs
     {
-        public TreeListViewEventArgs(TreeListViewItem item)
-        {
-            Item = item;
-        }
-
-        public TreeListViewItem Item { get; private set; }
     }
 
     public class TreeListView : ListView
@@ -100,9 +94,9 @@ namespace System.Windows.Forms
                 item.expanded = !item.expanded;
                 refresh();
                 if (item.expanded)
-                    OnAfterExpand(new TreeListViewEventArgs(item));
+                    OnAfterExpand(new TreeListViewEventArgs());
                 else
-                    OnAfterCollapse(new TreeListViewEventArgs(item));
+                    OnAfterCollapse(new TreeListViewEventArgs());
             }
             base.OnMouseDoubleClick(e);
         }
