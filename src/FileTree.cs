@@ -860,6 +860,7 @@ namespace ExperiScope {
                     merge(from, dest);
                 else
                     moveNode(from, dest);
+                setFrequencies(Items);
                 setPercents(Items);
                 setDurations(Items);
             }

@@ -109,7 +109,7 @@ namespace ExperiScope {
 
         public void setDuration() {
             if (!isFile)
-                duration = durationSum() / frequency;
+                duration = frequency == 0 ? 0 : durationSum() / frequency;
             SubItems[3].Text = (duration).ToString("N0");
             updateToolTipText();
         }

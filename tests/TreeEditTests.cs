@@ -57,6 +57,31 @@ namespace ExperiScope.Tests
         }
 
         [Fact]
+        public void MovingAndMergingOutOfADirectoryRecountsTheTreeWithoutNaN()
+        {
+            string structure = Path.Combine(Helpers.TempFolder(), "structure.xml");
+            FileTree tree = Helpers.Import(Helpers.Data, structure).Tree;
+            FileTreeNode marking = Helpers.Find(tree.Items, "menu", "marking");
+            FileTreeNode correct = Helpers.Find(marking.Items, "correct");
+            double duration = marking.Duration;
+            Helpers.Set(tree, "nodeToSort", marking);
+            Helpers.Call(tree, typeof(FileTree), "insert_Click", null, EventArgs.Empty);
+            FileTreeNode directory = Helpers.Find(marking.Items, "New Directory");
+
+            FileTreeNode pattern = Helpers.Find(correct.Items, "kpkvcrrv");
+            Drop(tree, pattern, directory);
+            Assert.Equal("4", correct.SubItems[1].Text);
+            Assert.Equal("1", directory.SubItems[1].Text);
+
+            // merging it away leaves the directory empty
+            Drop(tree, pattern, Helpers.Find(correct.Items, "kpkvlrrv"));
+            Assert.Equal(6, marking.Frequency);
+            Assert.Equal(duration, marking.Duration, 2);
+            Assert.DoesNotContain("NaN", directory.SubItems[3].Text);
+            Assert.DoesNotContain("NaN", File.ReadAllText(structure));
+        }
+
+        [Fact]
         public void SortByOrdersTheRightClickedNodesChildren()
         {
             FileTree tree = Imported();
