@@ -60,6 +60,7 @@ namespace ExperiScope
             Controls.Add(StatusStrip);
             HScroll = true;
             VScroll = true;
+            Padding = new Padding(0, 0, 0, SystemInformation.HorizontalScrollBarHeight);
             IsMdiContainer = true;
             diagrams = new ArrayList();
             printerUtility = new PrinterUtility();
@@ -99,6 +100,8 @@ namespace ExperiScope
                 fileTreeContainer.Dock = DockStyle.Fill;
                 leftHandContainer.Controls.Add(fileTreeContainer);
             }
+            foreach (Control oldTree in fileTreeContainer.Controls)
+                oldTree.Hide();
             fileTreeContainer.Controls.Add(tree);
         }
         public void addFileTree(string fileName)

@@ -115,6 +115,8 @@ namespace ExperiScope.Tests
             FileTreeNode palette = Helpers.Find(window.Tree.Items, "palette");
             Helpers.Call(window.Tree, typeof(FileTree), "OnItemMouseHover", new ListViewItemMouseHoverEventArgs(palette));
             Assert.Equal(" Pattern: palette  Duration (ms): 1,250 Percent: 25.00 Frequency: 2 Std_Dev: 50", window.StatusStrip.Items[0].Text);
+            // above the form's horizontal scroll bar, which Mono draws inside the client area
+            Assert.True(window.StatusStrip.Bottom <= window.ClientSize.Height - SystemInformation.HorizontalScrollBarHeight);
         }
 
         [Fact]

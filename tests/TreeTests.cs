@@ -43,6 +43,7 @@ namespace ExperiScope.Tests
             tree.processWithStructureFile();
 
             Assert.Equal(imported, Describe(tree.Items));
+            Assert.Same(tree, tree.Parent.GetChildAtPoint(new System.Drawing.Point(5, 5), GetChildAtPointSkip.Invisible));
         }
 
         private static string Describe(TreeListViewItemCollection nodes)
