@@ -792,7 +792,7 @@ namespace ExperiScope {
         protected override void OnMouseClick(MouseEventArgs e)
         {
             base.OnMouseClick(e);
-            if (e.Button == MouseButtons.Right)
+            if (e.Button == MouseButtons.Right && GetItemAt(e.Location) != null)
             {
                 nodeToSort = (FileTreeNode)GetItemAt(e.Location);
                 ContextMenu menu = new ContextMenu();

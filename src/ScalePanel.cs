@@ -126,9 +126,9 @@ namespace ExperiScope {
 
             TwoHandedGrid twoHandedGrid = (TwoHandedGrid)grid;
             if (twoHandedGrid.ContainsNonDomTask) {
-                float top = twoHandedGrid.TopNonDomY;
+                float top = twoHandedGrid.TopNonDomY + offsetY;
                 float bottom = top +
-                    twoHandedGrid.NonDomTaskHeight - Diagram.HeightDivision + offsetY;
+                    twoHandedGrid.NonDomTaskHeight - Diagram.HeightDivision;
                 int smallest = 0;
                 paintNumbers(graphics, offsetX, smallest, top, bottom, false);
                 if (bottom < grid.Height)
@@ -144,8 +144,8 @@ namespace ExperiScope {
                 float top = twoHandedGrid.TopNonDomY +
                     twoHandedGrid.NonDomTaskHeight + offsetY;
                 int smallest = 0;
-                paintNumbers(graphics, offsetX, smallest, top, twoHandedGrid.BottomY, false);
-                paintTicks(graphics, offsetX + 60, top, twoHandedGrid.BottomY, !twoHandedGrid.ContainsNonDomTask, true);
+                paintNumbers(graphics, offsetX, smallest, top, twoHandedGrid.BottomY + offsetY, false);
+                paintTicks(graphics, offsetX + 60, top, twoHandedGrid.BottomY + offsetY, !twoHandedGrid.ContainsNonDomTask, true);
                 paintString(graphics, "Command", offsetX + 30,
                     top - Diagram.HeightDivision / 2,
                     grid.DomCommandHeight);

@@ -350,7 +350,8 @@ namespace ExperiScope
         {
             diagrams.Remove(d);
             Controls.Remove(d);
-            tree.setNodeColors();
+            if (tree != null)
+                tree.setNodeColors();
         }
 
         #region Menu event handlers

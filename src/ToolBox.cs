@@ -28,10 +28,10 @@ namespace ExperiScope {
             Controls.Add(DrawingToolBar.ToolBar);
         }
         protected override void Dispose(bool disposing) {
-            if (!FindForm().Disposing)
+            if (ParentForm != null && !ParentForm.Disposing)
                 Hide();
             else
-                base.Dispose();
+                base.Dispose(disposing);
 
         }
     }

@@ -39,6 +39,13 @@ namespace ExperiScope.Tests
             Assert.True(two is TwoHandedGrid);
             Assert.Equal(2, two.Devices.Count);
             Assert.Contains(two.Lines.Lines, line => line is TwoHandedLine);
+
+            // one row of the device key for each device, 20 pixels apart
+            Bitmap key = new Bitmap(100, two.DeviceKey.Height);
+            using (Graphics graphics = Graphics.FromImage(key))
+                two.DeviceKey.paintTo(graphics, 0, 0);
+            Assert.Equal(new[] { Color.Green.ToArgb(), Color.Red.ToArgb() },
+                new[] { key.GetPixel(15, 5).ToArgb(), key.GetPixel(15, 25).ToArgb() });
         }
 
         [Fact]
@@ -64,7 +71,10 @@ namespace ExperiScope.Tests
             {
                 Helpers.Menu(window, "menuOneHanded_Click");
                 Diagram diagram = Helpers.LastDiagram;
+                bool closed = false;
+                diagram.FormClosed += delegate { closed = true; };
                 diagram.Close();
+                Assert.True(closed);
                 Assert.DoesNotContain(diagram, window.diagrams.ToArray());
             }
             finally
@@ -97,6 +107,17 @@ namespace ExperiScope.Tests
             Assert.True(Count(page, Color.LightGray, gapTop, gapBottom) > 100);
             Assert.True(Count(page, Color.LightBlue, 35, gapTop) > 100);
             Assert.True(Count(page, Color.Red, gapBottom, page.Height) > 50);
+
+            // a scale painted lower is the same scale, moved down
+            ScalePanel scale = bottom.ScalePanel;
+            Bitmap atTop = new Bitmap(80, scale.Height + 10), lower = new Bitmap(80, scale.Height + 10);
+            using (Graphics graphics = Graphics.FromImage(atTop))
+                scale.PaintTo(graphics, 0, 0);
+            using (Graphics graphics = Graphics.FromImage(lower))
+                scale.PaintTo(graphics, 0, 10);
+            for (int y = 0; y < scale.Height - 30; y++)
+                for (int x = 0; x < 80; x++)
+                    Assert.Equal(atTop.GetPixel(x, y), lower.GetPixel(x, y + 10));
         }
 
         private static int Count(Bitmap page, Color color, int fromY, int toY)
@@ -129,6 +150,21 @@ namespace ExperiScope.Tests
             Helpers.Tool(0);
             Assert.Equal(50, grid.Left);
             Assert.Equal(-1, diagram.StationaryAlignmentX);
+        }
+
+        [Fact]
+        public void ScrollingMovesTheGridsWithTheirDeviceKeysBesideThem()
+        {
+            Helpers.Menu(Helpers.Window, "menuTwoHanded_Click");
+            Diagram diagram = Helpers.LastDiagram;
+            diagram.Height = 200;
+            Grid grid = diagram.Grids[0];
+            Point start = grid.Location;
+
+            diagram.HorizScroll.Value = 100;
+            diagram.VertScroll.Value = 30;
+            Assert.Equal(new Point(start.X - 100, start.Y - 30), grid.Location);
+            Assert.Equal(new Point(grid.Right + 10, grid.Top + Diagram.HeightDivision), grid.DeviceKey.Location);
         }
     }
 }

@@ -39,6 +39,41 @@ namespace ExperiScope.Tests
             Helpers.Mouse(grid, typeof(Grid), "OnMouseDown", MouseButtons.Left, 300, 50);
             Assert.Equal("New Event", grid.SpecialEvents[0].Text);
             Helpers.Tool(0);
+
+            // the color button picks a color and keeps the tool
+            Helpers.Tool(DrawingToolBar.ToolBar.Items.Count - 1);
+            Assert.Equal(DrawType.SingleHanded, DrawingToolBar.ToolBar.IconSelected);
+        }
+
+        [Fact]
+        public void HatchingAVerticalLineFillsToTheMouseAndAClickTakesItBack()
+        {
+            ColorDialog colors = (ColorDialog)Helpers.Get(DrawingToolBar.ToolBar, "colorDialog");
+            colors.Color = Color.White;
+            try
+            {
+                Grid grid = Helpers.DrawnGrid(Helpers.Window);
+                Line vertical = grid.Lines[1];
+                Helpers.Tool(3);
+                Helpers.Mouse(grid, typeof(Grid), "OnMouseMove", MouseButtons.None, 126, 75);
+                Helpers.Mouse(grid, typeof(Grid), "OnMouseDown", MouseButtons.Left, 126, 75);
+                Helpers.Mouse(grid, typeof(Grid), "OnMouseMove", MouseButtons.Left, 127, 75);
+                Line second = vertical.Hatch.secondConnected;
+                Helpers.Mouse(grid, typeof(Grid), "OnMouseUp", MouseButtons.Left, 127, 75);
+                Assert.Null(vertical.Hatch);
+                Assert.Null(second.Hatch);
+                Assert.Equal(3, grid.Lines.Count);
+
+                Helpers.Mouse(grid, typeof(Grid), "OnMouseMove", MouseButtons.None, 126, 75);
+                Helpers.Drag(grid, MouseButtons.Left, 126, 75, 168, 75);
+                Assert.Equal(168, vertical.Hatch.secondConnected.StartPoint.X);
+                Assert.Equal(4, grid.Lines.Count);
+            }
+            finally
+            {
+                colors.Color = Color.DarkMagenta;
+                Helpers.Tool(0);
+            }
         }
 
         [Fact]

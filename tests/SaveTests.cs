@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml;
@@ -84,6 +85,30 @@ namespace ExperiScope.Tests
             Assert.NotNull(xml.DocumentElement["devices"]["pen"]);
             Assert.Equal("nondominant", xml.DocumentElement["devices"]["puck"].GetAttribute("hand"));
             Assert.Equal("homing", xml.DocumentElement["interval"]["command_event"].GetAttribute("type"));
+        }
+
+        [Fact]
+        public void SaveAsWritesTheChosenFileWithADeviceThatHasNoChanges()
+        {
+            string folder = Helpers.TempFolder();
+            File.WriteAllText(Path.Combine(folder, "button.xml"), File.ReadAllText(Path.Combine(Helpers.Data, "menu_marking_user1.xml"))
+                .Replace("<devices>", "<devices><button hand=\"dominant\" start_intensity=\"2\" color=\"Green\"/>"));
+            TaxonomyWindow window = Helpers.Import(folder, Path.Combine(Helpers.TempFolder(), "s.xml"));
+            FileTreeNode log = (FileTreeNode)Helpers.Find(window.Tree.Items, "menu", "marking", "correct", "kpkvlrrv", "user=1").Items[0];
+            log.selectAndView(window, new Diagram(), false);
+            // the button's lines selected and deleted
+            Grid grid = log.GridsShown[0];
+            Line button = grid.Lines.Lines.Find(line => line.Pen.Color.ToArgb() == Color.Green.ToArgb());
+            Helpers.Drag(grid, MouseButtons.Right, (int)button.StartPoint.X - 5, (int)button.StartPoint.Y - 5, (int)button.EndPoint.X + 5, (int)button.StartPoint.Y + 5);
+            Helpers.Call(grid, typeof(Grid), "OnKeyDown", new KeyEventArgs(Keys.Delete));
+            Assert.DoesNotContain(grid.Lines.Lines, line => line.Pen.Color == button.Pen.Color);
+
+            string chosen = Path.Combine(Helpers.TempFolder(), "chosen.xml");
+            new SaveFile().saveAs(grid.Diagram, chosen);
+
+            XmlDocument xml = new XmlDocument();
+            xml.Load(chosen);
+            Assert.Equal("2", xml.DocumentElement["devices"]["button"].GetAttribute("start_intensity"));
         }
     }
 }

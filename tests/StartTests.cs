@@ -29,7 +29,7 @@ namespace ExperiScope.Tests
                 };
                 Application.Idle += idle;
                 TaxonomyWindow.Main();
-                return result;
+                return result + " toolbox disposed=" + ToolBox.toolBox.IsDisposed;
             }
         }
 
@@ -43,7 +43,7 @@ namespace ExperiScope.Tests
             try
             {
                 Runner runner = (Runner)domain.CreateInstanceAndUnwrap(typeof(Runner).Assembly.FullName, typeof(Runner).FullName);
-                Assert.Equal("ExperiScope &File View toolbar=True unpacked=True", runner.Run());
+                Assert.Equal("ExperiScope &File View toolbar=True unpacked=True toolbox disposed=True", runner.Run());
             }
             finally
             {

@@ -57,6 +57,30 @@ namespace ExperiScope.Tests
         }
 
         [Fact]
+        public void TrialsMergeOnlyWithTheSameChangesOnEachDeviceAndTwoHandEvents()
+        {
+            string folder = Helpers.TempFolder();
+            string trial = File.ReadAllText(Path.Combine(Helpers.Data, "palette_toolglass_user1.xml"));
+            File.WriteAllText(Path.Combine(folder, "homing.xml"), trial);
+            // the last puck change comes after the pen's last change
+            File.WriteAllText(Path.Combine(folder, "pointing.xml"), trial.Replace("homing", "pointing"));
+            File.WriteAllText(Path.Combine(folder, "one_puck_change.xml"), trial.Replace("<tension_change time=\"200\" value=\"-1\" scope=\"task\" device=\"puck\"/>", ""));
+            File.WriteAllText(Path.Combine(folder, "one_hand.xml"), trial.Replace("<two_hand_event time=\"300\" dominant_device=\"pen\" non_dominant_device=\"puck\"/>", ""));
+            FileTree tree = Helpers.Import(folder, Path.Combine(Helpers.TempFolder(), "s.xml")).Tree;
+            FileTreeNode correct = Helpers.Find(tree.Items, "palette", "toolglass", "correct");
+            FileTreeNode homing = Helpers.Find(correct.Items, "kk2hrr");
+
+            Drop(tree, Helpers.Find(correct.Items, "kk2hr"), homing);
+            Drop(tree, Helpers.Find(correct.Items, "kkhrr"), homing);
+            Assert.Equal("kk2hr kk2hrr kk2prr kkhrr", Children(correct));
+
+            Drop(tree, Helpers.Find(correct.Items, "kk2prr"), homing);
+            FileTreeNode merged = Helpers.Find(correct.Items, "Merged");
+            Assert.Equal(2, merged.Frequency);
+            Assert.Equal(6, merged.Data.RawInfo.AllEvents.Count);
+        }
+
+        [Fact]
         public void MovingAndMergingOutOfADirectoryRecountsTheTreeWithoutNaN()
         {
             string structure = Path.Combine(Helpers.TempFolder(), "structure.xml");

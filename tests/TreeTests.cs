@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -26,6 +28,36 @@ namespace ExperiScope.Tests
             Assert.Equal("user 2", Helpers.Find(pattern.Items, "user=2").Items[0].Text);
             Assert.Equal(1, ((FileTreeNode)Helpers.Find(menu.Items, "marking", "error").Items[0]).Frequency);
             Assert.True(File.Exists(structure));
+        }
+
+        [Fact]
+        public void ATrialBeyondThreeStandardDeviationsGoesUnderOutliersOnly()
+        {
+            string folder = Helpers.TempFolder();
+            string trial = File.ReadAllText(Path.Combine(Helpers.Data, "menu_marking_user1.xml"));
+            for (int user = 1; user <= 13; user++)
+                File.WriteAllText(Path.Combine(folder, user + ".xml"), trial.Replace("<user id=\"1\">", "<user id=\"" + user + "\">")
+                    .Replace("time=\"400\"", user == 13 ? "time=\"4000\"" : "time=\"400\""));
+            FileTree tree = Helpers.Import(folder, Path.Combine(Helpers.TempFolder(), "s.xml")).Tree;
+
+            FileTreeNode pattern = Helpers.Find(tree.Items, "menu", "marking", "correct", "kpkvlrrv");
+            Assert.Equal("user=13", Helpers.Find(pattern.Items, "outliers").Items[0].Text);
+            Assert.DoesNotContain(pattern.Items.Cast<FileTreeNode>(), node => node.Text == "user=13");
+            Assert.Equal(1250, pattern.Duration, 0);
+        }
+
+        [Fact]
+        public void CancelStopsTheImportThreadAlsoWhileItWaits()
+        {
+            Thread worker = new Thread(delegate() { Thread.Sleep(Timeout.Infinite); });
+            worker.IsBackground = true;
+            worker.Start();
+            while (worker.ThreadState != (ThreadState.Background | ThreadState.WaitSleepJoin))
+                Thread.Sleep(10);
+            ProgressDialog dialog = new ProgressDialog(worker);
+            dialog.Show();
+            Helpers.Call(dialog, typeof(ProgressDialog), "cancel_Click", null, EventArgs.Empty);
+            Assert.True(worker.Join(5000));
         }
 
         [Fact]

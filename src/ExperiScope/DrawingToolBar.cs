@@ -194,6 +194,9 @@ namespace ExperiScope
         /// </summary>
         private void DrawingToolBar_ItemClicked(object sender, ToolStripItemClickedEventArgs e)
         {
+            // the color button picks a color, not a tool
+            if (e.ClickedItem == colorButton)
+                return;
             if (this.window.ActiveMdiChild is Diagram)
                 ((Diagram)this.window.ActiveMdiChild).resetAlignment();
 

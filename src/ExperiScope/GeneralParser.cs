@@ -242,7 +242,10 @@ namespace ExperiScope
                         e.RawInfo.AllEvents[i].time = time;
                     }
                     e.Frequency--;
-                    e.Elements.Remove(remove);
+                    List<Data> elements = (List<Data>)e.Elements[remove.ID];
+                    elements.Remove(remove);
+                    if (elements.Count == 0)
+                        e.Elements.Remove(remove.ID);
                     e.Outliers.Add(remove);
                     remove.IsOutlier = true;
                 }

@@ -27,7 +27,7 @@ namespace ExperiScope
             lines[1] = new Line(new PointF(line.StartPoint.X + dur, line.StartPoint.Y), new PointF(line.StartPoint.X + dur, line.EndPoint.Y), line.Pen.Color, line.Increase);
             lines[1].Hatch = this;
             collectionToAddTo.Add(lines[1]);
-            Color hatchColor = Color.FromArgb(Math.Max(line.Pen.Color.R + 7, 0), Math.Max(line.Pen.Color.G - 10, 0), Math.Max(line.Pen.Color.B - 7, 0));
+            Color hatchColor = Color.FromArgb(Math.Min(line.Pen.Color.R + 7, 255), Math.Max(line.Pen.Color.G - 10, 0), Math.Max(line.Pen.Color.B - 7, 0));
             brush = new HatchBrush(HatchStyle.LightUpwardDiagonal, hatchColor, Color.Transparent);
         }
 
@@ -38,7 +38,7 @@ namespace ExperiScope
             lines[1] = line2;
             lines[0].Hatch = this;
             lines[1].Hatch = this;
-            Color hatchColor = Color.FromArgb(Math.Max(line1.Pen.Color.R + 7, 0), Math.Max(line1.Pen.Color.G - 7, 0), Math.Max(line1.Pen.Color.B - 7, 0));
+            Color hatchColor = Color.FromArgb(Math.Min(line1.Pen.Color.R + 7, 255), Math.Max(line1.Pen.Color.G - 7, 0), Math.Max(line1.Pen.Color.B - 7, 0));
             brush = new HatchBrush(HatchStyle.LightUpwardDiagonal, hatchColor, Color.Transparent);
         }
 

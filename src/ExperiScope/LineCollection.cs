@@ -142,6 +142,8 @@ namespace ExperiScope
         public void Clear()
         {
             lines.Clear();
+            sepByColor.Clear();
+            primaries.Clear();
         }
 
         private int comparePoints(PointF point1, PointF point2)
@@ -151,7 +153,9 @@ namespace ExperiScope
 
         private void removeLine(Line l)
         {
-            ((List<Line>)sepByColor[l.Pen.Color]).Remove(l);
+            if (sepByColor.ContainsKey(l.Pen.Color))
+                ((List<Line>)sepByColor[l.Pen.Color]).Remove(l);
+            primaries.Remove(l);
             foreach (Line line in lines)
             {
                 if (line.StartConnect != null && line.StartConnect.Equals(l))
@@ -283,7 +287,7 @@ namespace ExperiScope
             {
                 if (ls.Count > 0)
                 {
-                    if (ls[0].StartPoint.Y <= grid.BottomDomLineY)
+                    if (grid == null || ls[0].StartPoint.Y <= grid.BottomDomLineY)
                     {
                         // Loops with y = 0 at the top
                         for (int i = 0; i < ls.Count; i++)
@@ -323,7 +327,7 @@ namespace ExperiScope
                         if ((lines[i].StartPoint.Y <= hBottom && lines[i].EndPoint.Y <= hBottom) && (lines[i].Hatch == null || Math.Abs(lines[i].Hatch.secondConnected.StartPoint.X - lines[i].Hatch.firstConnected.EndPoint.X) < 1))
                             lines[i].drawLine(graphics, offsetX, offsetY);
                     }
-                    if (grid.PrimaryDevice != null)
+                    if (grid != null && grid.PrimaryDevice != null)
                         foreach (Line l in grid.PrimaryDevice.Lines)
                             l.drawLine(graphics, offsetX, offsetY);
                 }

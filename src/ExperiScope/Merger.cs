@@ -194,7 +194,7 @@ namespace ExperiScope
         private int findChangeRightAfterThisTime(float time, List<TensionChange> changes)
         {
             int index = 0;
-            while (changes[index].time < time)
+            while (index < changes.Count - 1 && changes[index].time < time)
                 index++;
             return index;
         }
@@ -262,10 +262,16 @@ namespace ExperiScope
 
                 //check to make sure that there are the same number of primary tension changes
                 bothSame = data1.RawInfo.PrimaryChanges.Count == data2.RawInfo.PrimaryChanges.Count;
+                //and the same number of changes on every other device
+                foreach (String key in data1.RawInfo.DeviceHash.Keys)
+                    if (!data2.RawInfo.DeviceHash.ContainsKey(key) || ((List<TensionChange>)data1.RawInfo.DeviceHash[key]).Count
+                        != ((List<TensionChange>)data2.RawInfo.DeviceHash[key]).Count)
+                        return false;
             }
             return retVal && bothSame
                 && data1.RawInfo.Events.Count == data2.RawInfo.Events.Count
-                && data1.RawInfo.CommandEvents.Count == data2.RawInfo.CommandEvents.Count;
+                && data1.RawInfo.CommandEvents.Count == data2.RawInfo.CommandEvents.Count
+                && data1.RawInfo.TwoHands.Count == data2.RawInfo.TwoHands.Count;
         }
     }
 }

@@ -55,7 +55,7 @@ namespace ExperiScope
 
         protected override void OnClosing(CancelEventArgs e)
         {
-            if (thread.ThreadState == ThreadState.Running)
+            if (thread.IsAlive)
             {
                 try
                 {

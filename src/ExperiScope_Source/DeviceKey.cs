@@ -72,7 +72,7 @@ namespace ExperiScope
 					brush, 
 					offsetX + 32, offsetY + height - size.Height/2);
 
-				height += 10;
+				height += 20;
 			}
 
 			this.Width = 32 + (int)largestWidth;

@@ -176,7 +176,7 @@ namespace ExperiScope
 
 			float xVal;
 			// if slopes are different, the lines will intersect
-			if (slope != 0 && line.slope != 0 && slope != line.slope)
+			if (slope != line.slope)
 			{
 				// find the x-value of the intersection from these lines
 				// you find this by figuring out where the lines are equal
@@ -304,7 +304,7 @@ namespace ExperiScope
 			if (Y >= Math.Min(StartPoint.Y, EndPoint.Y) && 
 				Y <= Math.Max(EndPoint.Y, StartPoint.Y))
 			{
-				if (slope != 0)
+				if (slope != 0 && !Single.IsInfinity(slope))
 					return (Y - (float)b)/slope;
 				else
 					return (EndPoint.X + StartPoint.X)/2;
@@ -542,13 +542,14 @@ namespace ExperiScope
 		{
 			if (hatch != null)
 			{
-				if (hatch.firstConnected != null)
-					hatch.firstConnected.Hatch = null;
+				Hatch oldHatch = hatch;
+				if (oldHatch.firstConnected != null)
+					oldHatch.firstConnected.Hatch = null;
 
-				if (hatch != null)
+				if (oldHatch != null)
 				{
-					if (hatch.secondConnected != null)
-						hatch.secondConnected.Hatch = null;
+					if (oldHatch.secondConnected != null)
+						oldHatch.secondConnected.Hatch = null;
 				}
 			}
 		}

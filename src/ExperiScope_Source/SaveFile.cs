@@ -49,6 +49,7 @@ namespace ExperiScope
 
 		public void saveAs(Diagram diagIn, String fileName)
 		{
+			diagIn.Grids[0].Data.FileName = fileName;
 			save(diagIn);
 		}
 
@@ -251,6 +252,8 @@ namespace ExperiScope
 		// finds the intensity of the first point of the device
 		private string firstPointIntensity(Device device, Grid grid)
 		{
+			if (device.Lines.Count == 0)
+				return device.StartIntensity.ToString();
 			PointF firstPoint = device.Lines[0].StartPoint;
 			
 			foreach(Line line in device.Lines)

@@ -61,7 +61,7 @@ namespace ExperiScope {
         private static Cursor createCursor(byte[] buffer)
         {
             //create random name for file
-            string filename = System.IO.Path.GetRandomFileName();
+            string filename = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
 
             //instantiate file, write type
             System.IO.FileInfo fInfo = new System.IO.FileInfo(filename);

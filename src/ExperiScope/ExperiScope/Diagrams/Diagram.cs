@@ -158,7 +158,7 @@ namespace ExperiScope
             int delta = -horizScroll.Value - horizontalScrollOffset;
             horizontalScrollOffset = -horizScroll.Value;
             foreach (Control control in Controls)
-                if (!(control is ScrollBar))
+                if (!(control is ScrollBar) && !(control is DeviceKey))
                     control.Left += delta;
             ruler.Width = Width - horizontalScrollOffset;
             Invalidate();
@@ -169,7 +169,7 @@ namespace ExperiScope
             int delta = -vertScroll.Value - verticalScrollOffset;
             verticalScrollOffset = -vertScroll.Value;
             foreach (Control control in Controls)
-                if (!(control is ScrollBar) && control != ruler)
+                if (!(control is ScrollBar) && control != ruler && !(control is DeviceKey))
                     control.Top += delta;
             Invalidate();
         }
@@ -273,10 +273,8 @@ namespace ExperiScope
             foreach (Grid grid in grids)
                 if (grid.Data.MatchingNode != null)
                     grid.Data.MatchingNode.GridsShown.Remove(grid);
-            if (window != null && window.Tree != null)
+            if (window != null)
                 window.removeDiagram(this);
-            else if (window != null)
-                window.diagrams.Remove(this);
             base.OnFormClosed(e);
         }
     }
