@@ -546,11 +546,8 @@ namespace ExperiScope
 				if (oldHatch.firstConnected != null)
 					oldHatch.firstConnected.Hatch = null;
 
-				if (oldHatch != null)
-				{
-					if (oldHatch.secondConnected != null)
-						oldHatch.secondConnected.Hatch = null;
-				}
+				if (oldHatch.secondConnected != null)
+					oldHatch.secondConnected.Hatch = null;
 			}
 		}
 
