@@ -13,7 +13,7 @@ namespace ExperiScope {
 
         #region fields
         public static int DEFAULT_SINGLE_HEIGHT = 150;
-        public static int DEFAULT_float_HEIGHT = 300;
+        public static int DEFAULT_DOUBLE_HEIGHT = 300;
 
 		private ContextMenu deleteMenu;
 		
@@ -36,7 +36,7 @@ namespace ExperiScope {
 
         // window stuff
         private Box box;
-        private String text;
+        private String title;
         private Label categoryLabel;
 		protected int defaultHeight;
 
@@ -216,7 +216,7 @@ namespace ExperiScope {
         }
 
         public String Title {
-			set { text = value; } get { return text; }
+			set { title = value; } get { return title; }
         }
 
 		public bool AllowDraw {
@@ -305,7 +305,7 @@ namespace ExperiScope {
             get { return graphs; }
         }
 
-        public Diagram Diagram { set { diagram = value; setTitle(text); setCategory(data.Category); } get { return diagram; } }
+        public Diagram Diagram { set { diagram = value; setTitle(title); setCategory(data.Category); } get { return diagram; } }
 
         public float MinSnapX {
             get { return 30f; }
@@ -370,10 +370,10 @@ namespace ExperiScope {
         private void createOrEditSpecialEvent(bool allowCreate, int X, int Y) {
             state.CurrState = State.ChangingText;
             Hashtable textRectHash = specialEvents.textRectangles(CreateGraphics());
-            bool swtch = false;
+            bool found = false;
             foreach (RectangleF rect in textRectHash.Keys) {
                 if (rect.Contains(new Point(X, Y))) {
-                    swtch = true;
+                    found = true;
                     box.Font = specialEvents.Font;
                     box.CurrTextObj = textRectHash[rect];
                     box.Location = diagram.PointToClient(this.PointToScreen(Point.Round(rect.Location)));
@@ -391,7 +391,7 @@ namespace ExperiScope {
             }
             Device d;
             if (devices.Count > 0) { d = devices[0]; } else { d = new Device(this); }
-            if (!swtch && allowCreate) specialEvents.Add(new SpecialEvent(convertXtoTime(snapX(X)), DrawingToolBar.ToolBar.Color == Color.Red, "New Event", d, new Pen(DrawingToolBar.ToolBar.Color, 1)));
+            if (!found && allowCreate) specialEvents.Add(new SpecialEvent(convertXtoTime(snapX(X)), DrawingToolBar.ToolBar.Color == Color.Red, "New Event", d, new Pen(DrawingToolBar.ToolBar.Color, 1)));
         }
 
         protected override void OnLostFocus(EventArgs e) {
@@ -637,9 +637,9 @@ namespace ExperiScope {
         protected override void OnMouseUp(MouseEventArgs e) {
 
             if(state.CurrVertLine != null && state.CurrVertLine.Hatch != null &&
-                Math.Abs(state.CurrVertLine.Hatch.firstConnected.StartPoint.X -
-                state.CurrVertLine.Hatch.secondConnected.StartPoint.X) < 1f){
-                    lines.Remove(state.CurrVertLine.Hatch.secondConnected);
+                Math.Abs(state.CurrVertLine.Hatch.FirstConnected.StartPoint.X -
+                state.CurrVertLine.Hatch.SecondConnected.StartPoint.X) < 1f){
+                    lines.Remove(state.CurrVertLine.Hatch.SecondConnected);
                     state.CurrVertLine.removeHatch();
             }
 
@@ -998,8 +998,8 @@ namespace ExperiScope {
             icon.BringToFront();
         }
 
-        private void setTitle(String text) {
-            this.text = text;
+        private void setTitle(String title) {
+            this.title = title;
         }
 
         private void setCategory(String text) {
@@ -1062,7 +1062,7 @@ namespace ExperiScope {
         }
 
         public float convertTimeToX(float time) {
-            return (float)((time / 100) * WidthDivision + 2*WidthDivision);
+            return (time / 100) * WidthDivision + 2*WidthDivision;
         }
 
         public float convertScopeToY(int intensity, Scope scope, Hand hand) {

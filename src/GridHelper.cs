@@ -52,8 +52,6 @@ namespace ExperiScope
             paintDomCommand(graphics, offsetX, offsetY);
             paintDomTask(graphics, offsetX, offsetY);
 
-            float bottomyLine = grid.BottomDomLineY;
-
             int rightmostX = grid.Width + offsetX;
             int sectionWidth = 2 * grid.WidthDivision;
             float rightTopLine = grid.TopLineY + offsetY;
@@ -61,7 +59,6 @@ namespace ExperiScope
 
             if (grid is TwoHandedGrid)
             {
-                bottomyLine = ((TwoHandedGrid)grid).BottomNonDomY;
                 this.paintNonDomTask(graphics, offsetX, offsetY);
                 this.paintNonDomCommand(graphics, offsetX, offsetY);
             }
@@ -112,62 +109,60 @@ namespace ExperiScope
         private void paintDomCommand(Graphics graphics, int offsetX, int offsetY)
         {
             float rightmostX = grid.Width + offsetX;
-            float lineUnderCommands = grid.TopLineY + offsetY;
             if (grid.ContainsDomCommand)
             {
-                lineUnderCommands = grid.FirstDomLineY + offsetY;
-                float lineUnderTasks = (grid.NumDomCommandLines + 1) *
+                float lineUnderCommands = (grid.NumDomCommandLines + 1) *
                    Diagram.HeightDivision + offsetY;
 
                 graphics.DrawLine(this.thinPen,
-                    offsetX, lineUnderTasks, rightmostX, lineUnderTasks);
+                    offsetX, lineUnderCommands, rightmostX, lineUnderCommands);
             }
         }
 
         private void paintNonDomTask(Graphics graphics, int offsetX, int offsetY)
         {
-            TwoHandedGrid grid2 = (TwoHandedGrid)grid;
-            Pen tmpPen = this.thinPen;
-            if (!grid2.ContainsNonDomCommand)
-                tmpPen = this.pen;
-            if (grid2.ContainsNonDomTask)
+            TwoHandedGrid twoHandedGrid = (TwoHandedGrid)grid;
+            Pen dividerPen = this.thinPen;
+            if (!twoHandedGrid.ContainsNonDomCommand)
+                dividerPen = this.pen;
+            if (twoHandedGrid.ContainsNonDomTask)
             {
-                float lineUnderCommands = grid2.TopNonDomY + offsetY;
+                float lineAboveTasks = twoHandedGrid.TopNonDomY + offsetY;
 
-                float lineUnderTasks = lineUnderCommands + (grid2.NumNonDomTaskLines - 1) *
+                float lineUnderTasks = lineAboveTasks + (twoHandedGrid.NumNonDomTaskLines - 1) *
                     Diagram.HeightDivision;
 
                 float rightmostX = grid.Width + offsetX;
 
-                if (lineUnderCommands < grid.Height)
+                if (lineAboveTasks < grid.Height)
                     graphics.DrawLine(this.pen,
-                        offsetX, lineUnderCommands, rightmostX, lineUnderCommands);
+                        offsetX, lineAboveTasks, rightmostX, lineAboveTasks);
 
                 if (lineUnderTasks < grid.Height)
-                    graphics.DrawLine(tmpPen,
+                    graphics.DrawLine(dividerPen,
                         offsetX, lineUnderTasks, rightmostX, lineUnderTasks);
             }
         }
 
         private void paintNonDomCommand(Graphics graphics, int offsetX, int offsetY)
         {
-            TwoHandedGrid grid2 = (TwoHandedGrid)grid;
-            Pen tmpPen = this.thinPen;
-            if (!grid2.ContainsNonDomTask)
-                tmpPen = this.pen;
-            if (grid2.ContainsNonDomCommand)
+            TwoHandedGrid twoHandedGrid = (TwoHandedGrid)grid;
+            Pen dividerPen = this.thinPen;
+            if (!twoHandedGrid.ContainsNonDomTask)
+                dividerPen = this.pen;
+            if (twoHandedGrid.ContainsNonDomCommand)
             {
-                float lineUnderCommands = grid2.TopNonDomY + grid2.NonDomTaskHeight + offsetY;
+                float lineAboveCommands = twoHandedGrid.TopNonDomY + twoHandedGrid.NonDomTaskHeight + offsetY;
 
-                float lineUnderTasks = grid2.BottomNonDomY + offsetY;
+                float lineUnderCommands = twoHandedGrid.BottomNonDomY + offsetY;
 
                 float rightmostX = grid.Width + offsetX;
 
-                graphics.DrawLine(tmpPen,
-                    offsetX, lineUnderCommands, rightmostX, lineUnderCommands);
+                graphics.DrawLine(dividerPen,
+                    offsetX, lineAboveCommands, rightmostX, lineAboveCommands);
 
                 graphics.DrawLine(this.pen,
-                    offsetX, lineUnderTasks, rightmostX, lineUnderTasks);
+                    offsetX, lineUnderCommands, rightmostX, lineUnderCommands);
             }
         }
 
@@ -248,35 +243,34 @@ namespace ExperiScope
 
         private PointF requiresAttentionShift(Line line1, Line line2)
         {
-            float left = -1;
-            float right = -1;
+            float x = -1;
+            float y = -1;
             if (line1.Pen.Color == line2.Pen.Color)
             {
                 if (this.differentScopesSameX(line1.StartPoint, line2.StartPoint) ||
                     this.differentScopesSameX(line1.StartPoint, line2.EndPoint))
                 {
-                    left = line1.StartPoint.X;
+                    x = line1.StartPoint.X;
                     if (line1.StartPoint.Y <= grid.BottomDomLineY)
-                        right = grid.TopLineY;
+                        y = grid.TopLineY;
                     else
-                        right = grid.BottomDomLineY + Diagram.HeightDivision;
+                        y = grid.BottomDomLineY + Diagram.HeightDivision;
                 }
                 else if (this.differentScopesSameX(line1.EndPoint, line2.StartPoint) ||
                     this.differentScopesSameX(line1.EndPoint, line2.EndPoint))
                 {
-                    left = line1.EndPoint.X;
+                    x = line1.EndPoint.X;
                     if (line1.StartPoint.Y <= grid.BottomDomLineY)
-                        right = grid.TopLineY;
+                        y = grid.TopLineY;
                     else
-                        right = grid.BottomDomLineY + Diagram.HeightDivision;
+                        y = grid.BottomDomLineY + Diagram.HeightDivision;
                 }
             }
-            return new PointF(left, right);
+            return new PointF(x, y);
         }
 
         private bool differentScopesSameX(PointF point1, PointF point2)
         {
-            bool left = false;
             PointF topPoint = point1;
             PointF lowerPoint = point2;
             if (point2.Y > point1.Y)
@@ -304,7 +298,7 @@ namespace ExperiScope
                     ((TwoHandedGrid)grid).NumNonDomCommandLines * Diagram.HeightDivision)
                     return true;
             }
-            return left;
+            return false;
         }
 
         public void resetAim()

@@ -9,12 +9,12 @@ namespace ExperiScope
         private Line[] lines;
         private HatchBrush brush;
 
-        public Line firstConnected
+        public Line FirstConnected
         {
             get { return lines[0]; }
         }
 
-        public Line secondConnected
+        public Line SecondConnected
         {
             get { return lines[1]; }
             set { lines[1] = value; }
@@ -44,9 +44,9 @@ namespace ExperiScope
 
         public void paintTo(Graphics graphics, int offsetX, int offsetY)
         {
-            float x1 = (float)Math.Min(lines[0].StartPoint.X, lines[1].StartPoint.X);
-            float x2 = (float)Math.Max(lines[0].StartPoint.X, lines[1].StartPoint.X);
-            float y = (float)Math.Min(lines[0].StartPoint.Y, lines[0].EndPoint.Y);
+            float x1 = Math.Min(lines[0].StartPoint.X, lines[1].StartPoint.X);
+            float x2 = Math.Max(lines[0].StartPoint.X, lines[1].StartPoint.X);
+            float y = Math.Min(lines[0].StartPoint.Y, lines[0].EndPoint.Y);
             Rectangle rect = new Rectangle((int)(x1 + offsetX), (int)(y + offsetY), (int)(x2 - x1), (int)lines[0].height());
             graphics.FillRectangle(brush, rect);
             graphics.DrawRectangle(lines[0].Pen, rect);

@@ -25,7 +25,7 @@ namespace ExperiScope
 		/// A collection of ActionIcons connected to this line.
 		/// </summary>
 		private ArrayList connectedIcons;
-		private bool isDefalutConnector;
+		private bool isDefaultConnector;
 		private Line connectedToEnd;
 		private Line connectedToStart;
 		private Hatch hatch;
@@ -84,8 +84,8 @@ namespace ExperiScope
 
 		public bool DefaultConnector
 		{
-			get {return isDefalutConnector;}
-			set {isDefalutConnector = value;}
+			get {return isDefaultConnector;}
+			set {isDefaultConnector = value;}
 		}
 
 		public Line(PointF startIn, PointF endIn, Color colorIn, bool increasing)
@@ -163,16 +163,16 @@ namespace ExperiScope
 		/// or -1 if they don't intercept.</returns>
 		public float intersectionX(Line line)
 		{
-			float xFrom, xTo, yFrom, yTo;
-			xFrom = (float)Math.Min(this.StartPoint.X, this.EndPoint.X);
-			xTo = (float)Math.Max(this.StartPoint.X, this.EndPoint.X);
-			yFrom = (float)Math.Min(line.StartPoint.X, line.EndPoint.X);
-			yTo = (float)Math.Max(line.StartPoint.X, line.EndPoint.X);
+			float x1From, x1To, x2From, x2To;
+			x1From = Math.Min(this.StartPoint.X, this.EndPoint.X);
+			x1To = Math.Max(this.StartPoint.X, this.EndPoint.X);
+			x2From = Math.Min(line.StartPoint.X, line.EndPoint.X);
+			x2To = Math.Max(line.StartPoint.X, line.EndPoint.X);
 			float y1From, y1To, y2From, y2To;
-			y1From = (float)Math.Min(this.StartPoint.Y, this.EndPoint.Y);
-			y1To = (float)Math.Max(this.StartPoint.Y, this.EndPoint.Y);
-			y2From = (float)Math.Min(line.StartPoint.Y, line.EndPoint.Y);
-			y2To = (float)Math.Max(line.StartPoint.Y, line.EndPoint.Y);
+			y1From = Math.Min(this.StartPoint.Y, this.EndPoint.Y);
+			y1To = Math.Max(this.StartPoint.Y, this.EndPoint.Y);
+			y2From = Math.Min(line.StartPoint.Y, line.EndPoint.Y);
+			y2To = Math.Max(line.StartPoint.Y, line.EndPoint.Y);
 
 			float xVal;
 			// if slopes are different, the lines will intersect
@@ -187,7 +187,7 @@ namespace ExperiScope
 
 				// check to see if the x-value is between both
 				// x-ranges of the lines
-				if (xVal >= xFrom && xVal >= yFrom && xVal <= xTo && xVal <= yTo)
+				if (xVal >= x1From && xVal >= x2From && xVal <= x1To && xVal <= x2To)
 					return xVal; // if it is, we've found and intersection
 				else
 					return -1; // otherwise it's outside of the range, meaning their segments don't intersect
@@ -196,10 +196,10 @@ namespace ExperiScope
 			else if (b == line.b)
 			{
 				// check for an overlap from the y-values
-				if (xTo <= yTo && yFrom <= xTo)
-					xVal = xTo;
-				else if (yTo <= xTo && xFrom <= yTo)
-					xVal = yTo;
+				if (x1To <= x2To && x2From <= x1To)
+					xVal = x1To;
+				else if (x2To <= x1To && x1From <= x2To)
+					xVal = x2To;
 				else
 					xVal = -1;
 			}
@@ -286,7 +286,7 @@ namespace ExperiScope
 				X <= Math.Max(EndPoint.X, StartPoint.X))
 			{
 				if (!Single.IsInfinity(slope))
-					return (((float)slope)*X + (float)b);
+					return (slope*X + b);
 				else
 					return (EndPoint.Y + StartPoint.Y)/2;
 			}
@@ -305,7 +305,7 @@ namespace ExperiScope
 				Y <= Math.Max(EndPoint.Y, StartPoint.Y))
 			{
 				if (slope != 0 && !Single.IsInfinity(slope))
-					return (Y - (float)b)/slope;
+					return (Y - b)/slope;
 				else
 					return (EndPoint.X + StartPoint.X)/2;
 			}
@@ -323,12 +323,11 @@ namespace ExperiScope
 		{
 			float xVal, yVal, retVal;
 
-			// x1f > x2f && y1f > y2f represent the potential max x and y
-			// xStart || xEnd represent the min x
-			float x1f = Math.Max(StartPoint.X, EndPoint.X);
-			float y1f = Math.Max(StartPoint.Y, EndPoint.Y);
-			float xStart = Math.Min(StartPoint.X, EndPoint.X);
-			float yStart = Math.Min(StartPoint.Y, EndPoint.Y);
+			// the smallest and largest x and y of the line
+			float xMax = Math.Max(StartPoint.X, EndPoint.X);
+			float yMax = Math.Max(StartPoint.Y, EndPoint.Y);
+			float xMin = Math.Min(StartPoint.X, EndPoint.X);
+			float yMin = Math.Min(StartPoint.Y, EndPoint.Y);
 
 			// just so we don't divide by zero, and for use in determining what kind of line this is.
 			bool vertHorLine = Single.IsInfinity(slope) || slope == 0; 
@@ -336,8 +335,8 @@ namespace ExperiScope
 			// retrieve the x value that works with y.
 			if (!vertHorLine)
 			{
-				xVal = (X/slope + Y - (float)b)/((float)slope + 1/(float)slope);
-				yVal = (float)slope*(float)xVal + (float)b;
+				xVal = (X/slope + Y - b)/(slope + 1/slope);
+				yVal = slope*xVal + b;
 			}
 			// retrieve the y value that works with x.
 			else
@@ -345,12 +344,12 @@ namespace ExperiScope
 				if (slope != 0)
 				{
 					xVal = StartPoint.X;
-					if (Y <= yStart)
-						yVal = yStart;
-					else if (Y <= y1f)
+					if (Y <= yMin)
+						yVal = yMin;
+					else if (Y <= yMax)
 						yVal = Y;
 					else
-						yVal = y1f;
+						yVal = yMax;
 				}
 				else
 				{
@@ -360,8 +359,8 @@ namespace ExperiScope
 			}
 
 			// if the x coordinate is between the min and the max
-			if (xVal <= x1f && xVal >= xStart)
-				retVal = distanceBetweenPoints((float)X, (float)Y, (float)xVal, (float)yVal);
+			if (xVal <= xMax && xVal >= xMin)
+				retVal = distanceBetweenPoints(X, Y, xVal, yVal);
 			else
 				retVal = -1;
 
@@ -440,7 +439,7 @@ namespace ExperiScope
 
 		public PointF pointDistanceFromStart(float xDist)
 		{
-			float y = (float)slope*(xDist+StartPoint.X) + (float)b;
+			float y = slope*(xDist+StartPoint.X) + b;
 			return new PointF(StartPoint.X + xDist,y);
 		}
 
@@ -490,12 +489,12 @@ namespace ExperiScope
 
 		public float maxX()
 		{
-			return (float)Math.Max(StartPoint.X, EndPoint.X);
+			return Math.Max(StartPoint.X, EndPoint.X);
 		}
 
 		public float minX()
 		{
-			return (float)Math.Min(StartPoint.X, EndPoint.X);
+			return Math.Min(StartPoint.X, EndPoint.X);
 		}
 
 		public void resetToNegative()
@@ -508,7 +507,7 @@ namespace ExperiScope
 
 		public float height()
 		{
-			return (float)Math.Max(StartPoint.Y, EndPoint.Y) - Math.Min(StartPoint.Y, EndPoint.Y);
+			return Math.Max(StartPoint.Y, EndPoint.Y) - Math.Min(StartPoint.Y, EndPoint.Y);
 		}
 
 		/// <summary>
@@ -525,10 +524,10 @@ namespace ExperiScope
 				else
 				{
 					Line changeLine;
-					if (hatch.firstConnected == this)
-						changeLine = hatch.secondConnected;
+					if (hatch.FirstConnected == this)
+						changeLine = hatch.SecondConnected;
 					else
-						changeLine = hatch.firstConnected;
+						changeLine = hatch.FirstConnected;
 
 					changeLine.shift(changeLine.StartPoint.X, changeLine.StartPoint.Y, mouseXCoord, changeLine.StartPoint.Y);
 				}
@@ -543,11 +542,11 @@ namespace ExperiScope
 			if (hatch != null)
 			{
 				Hatch oldHatch = hatch;
-				if (oldHatch.firstConnected != null)
-					oldHatch.firstConnected.Hatch = null;
+				if (oldHatch.FirstConnected != null)
+					oldHatch.FirstConnected.Hatch = null;
 
-				if (oldHatch.secondConnected != null)
-					oldHatch.secondConnected.Hatch = null;
+				if (oldHatch.SecondConnected != null)
+					oldHatch.SecondConnected.Hatch = null;
 			}
 		}
 

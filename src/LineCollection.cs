@@ -274,7 +274,7 @@ namespace ExperiScope
 
         public void drawLines(Graphics graphics, int offsetX, int offsetY)
         {
-            float hBottom = Grid.DEFAULT_float_HEIGHT;
+            float hBottom = Grid.DEFAULT_DOUBLE_HEIGHT;
             if (grid != null)
             {
                 hBottom = grid.BottomY;
@@ -324,7 +324,7 @@ namespace ExperiScope
                             lines[i].Hatch.paintTo(graphics, offsetX, offsetY);
                             paintedHatches.Add(lines[i].Hatch);
                         }
-                        if ((lines[i].StartPoint.Y <= hBottom && lines[i].EndPoint.Y <= hBottom) && (lines[i].Hatch == null || Math.Abs(lines[i].Hatch.secondConnected.StartPoint.X - lines[i].Hatch.firstConnected.EndPoint.X) < 1))
+                        if ((lines[i].StartPoint.Y <= hBottom && lines[i].EndPoint.Y <= hBottom) && (lines[i].Hatch == null || Math.Abs(lines[i].Hatch.SecondConnected.StartPoint.X - lines[i].Hatch.FirstConnected.EndPoint.X) < 1))
                             lines[i].drawLine(graphics, offsetX, offsetY);
                     }
                     if (grid != null && grid.PrimaryDevice != null)

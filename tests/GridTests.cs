@@ -58,7 +58,7 @@ namespace ExperiScope.Tests
                 Helpers.Mouse(grid, typeof(Grid), "OnMouseMove", MouseButtons.None, 126, 75);
                 Helpers.Mouse(grid, typeof(Grid), "OnMouseDown", MouseButtons.Left, 126, 75);
                 Helpers.Mouse(grid, typeof(Grid), "OnMouseMove", MouseButtons.Left, 127, 75);
-                Line second = vertical.Hatch.secondConnected;
+                Line second = vertical.Hatch.SecondConnected;
                 Helpers.Mouse(grid, typeof(Grid), "OnMouseUp", MouseButtons.Left, 127, 75);
                 Assert.Null(vertical.Hatch);
                 Assert.Null(second.Hatch);
@@ -66,7 +66,7 @@ namespace ExperiScope.Tests
 
                 Helpers.Mouse(grid, typeof(Grid), "OnMouseMove", MouseButtons.None, 126, 75);
                 Helpers.Drag(grid, MouseButtons.Left, 126, 75, 168, 75);
-                Assert.Equal(168, vertical.Hatch.secondConnected.StartPoint.X);
+                Assert.Equal(168, vertical.Hatch.SecondConnected.StartPoint.X);
                 Assert.Equal(4, grid.Lines.Count);
             }
             finally
