@@ -134,16 +134,12 @@ namespace ExperiScope {
         public void addEvent(string time, string error, string text) {
             bool isError = bool.Parse(error);
             float t = float.Parse(time);
-            float timeX = grid.convertTimeToX(t);
-            int height = Diagram.HeightDivision * 10;
             Color color = Color.LightSteelBlue;
             float thickness = 1;
             if (isError) {
                 color = Color.Red;
                 thickness = 0.5f;
             }
-            if(grid is TwoHandedGrid)
-                height = Diagram.HeightDivision * 20;
             Pen pen = new Pen(color, thickness);
             SpecialEvent evt = new SpecialEvent(t, isError, text, this, pen);
             events.Add(evt);

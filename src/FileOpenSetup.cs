@@ -36,7 +36,6 @@ namespace ExperiScope {
         public Grid process(Data data, Diagram diagram) {
             Hashtable devices;
             Grid grid;
-            int frequency = data.Frequency;
             string pattern = data.Pattern;
             int numHands = data.NumHands;
 
@@ -327,13 +326,13 @@ namespace ExperiScope {
             return roundTime(float.Parse(time));
         }
         private int roundTime(float time) {
-            int height = (int)Math.Round(time) % 50;
-            int returnV;
-            if (height < 25)
-                returnV = (int)(time - height);
+            int remainder = (int)Math.Round(time) % 50;
+            int rounded;
+            if (remainder < 25)
+                rounded = (int)(time - remainder);
             else
-                returnV = (int)(time + (50 - height));
-            return returnV;
+                rounded = (int)(time + (50 - remainder));
+            return rounded;
         }
     }
 }

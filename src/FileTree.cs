@@ -137,7 +137,7 @@ namespace ExperiScope {
             e.DrawText(TextFormatFlags.Right | TextFormatFlags.NoPadding);
         }
 
-        DirectoryInfo directoryInf;
+        DirectoryInfo directoryInfo;
         protected override void OnDrawItem(DrawListViewItemEventArgs e)
         {
             base.OnDrawItem(e);
@@ -150,7 +150,7 @@ namespace ExperiScope {
         private string structureFileName;
         private FileTreeNode nodeToSort;
         public delegate void processFromFile();
-        public delegate void processfromData(ICollection data);
+        public delegate void processFromData(ICollection data);
         public FileTree(TaxonomyWindow parent, string fileName) {
             this.ShowItemToolTips = false;
             this.MultiSelect = true;
@@ -167,9 +167,9 @@ namespace ExperiScope {
             ShowPlusMinus = true;
             this.AllowColumnReorder = true;
             parentWindow = parent;
-            directoryInf = new DirectoryInfo(fileName);
+            directoryInfo = new DirectoryInfo(fileName);
             this.Height = 800;
-            structureFileName = directoryInf.FullName + @"\cmd_structure.xml";
+            structureFileName = directoryInfo.FullName + @"\cmd_structure.xml";
             this.AllowDrop = true;
             
             this.SmallImageList = new ImageList();
@@ -177,7 +177,7 @@ namespace ExperiScope {
             Alignment = ListViewAlignment.SnapToGrid;
         }
 
-        public string Directory { get { return directoryInf.FullName; } }
+        public string Directory { get { return directoryInfo.FullName; } }
         public string SaveFileLocation { get{return structureFileName;} set{structureFileName = value;} }
 
         public void updateToolTipText(TreeListViewItemCollection nodes)
@@ -473,7 +473,7 @@ namespace ExperiScope {
             Data data = null;
             //read common attributes
             string id = reader.GetAttribute("id");
-            string command = reader.GetAttribute("pattern");
+            string patternAttribute = reader.GetAttribute("pattern");
             string filename = reader.GetAttribute("filename");
             int freq = Int32.Parse(reader.GetAttribute("frequency"));
             float dur = Single.Parse(reader.GetAttribute("duration"));
@@ -489,7 +489,7 @@ namespace ExperiScope {
                 data = readUser(reader, categories, devices);
                 reader.Read();
                 data.Duration = dur;
-                data.Pattern = command;
+                data.Pattern = patternAttribute;
                 data.StdDev = stdDev;
                 data.Frequency = freq;
             }else//read when confronted with the main (whole, not grouped) try

@@ -118,7 +118,7 @@ namespace ExperiScope {
             double total = 0;
             foreach (FileTreeNode node in Items)
                 if (!node.IsOutlier || IsOutlier)
-                    total += (double)node.Duration * node.Frequency;
+                    total += node.Duration * node.Frequency;
             return total;
         }
 

@@ -78,7 +78,7 @@ namespace ExperiScope
     }
 
     //Two hand events are only two end points, i.e. they are connected lines that merge in the tension graph 
-    //e.g. in command scope you lean in command mode and you also tDrawings a task in task scope at the same time
+    //e.g. in command scope you lean in command mode and you also perform a task in task scope at the same time
     public class TwoHand : GeneralEvent
     {
         public string domDevice;

@@ -31,7 +31,7 @@ namespace ExperiScope
             deviceHash = new Hashtable();
             startChar = 'a';
         }
-        //Output: a looks at a hashtable its key would be itemhashing and checks if it found the a character representation of the hashing
+        //Output: the character that stands for key in table; a key not yet in table gets the next character from startChar on
         private char getCharRep(String key, Hashtable table)
         {
             if (table.ContainsKey(key))
@@ -59,9 +59,8 @@ namespace ExperiScope
 
         private List<RawDevice> hashDevices(XmlTextReader reader)
         {
-            List<RawDevice> channels = new List<RawDevice>(); ;
+            List<RawDevice> channels = new List<RawDevice>();
             reader.Read();
-            String key = "";
 
             while (!(reader.EOF) && !(reader.LocalName.Equals("devices")))
             {
@@ -72,7 +71,6 @@ namespace ExperiScope
                 //return false as default value for primary channel, not specifying primary channel means false by default
                 if (primaryChannel == null)
                     primaryChannel = "false";
-                key += startIntensity;
                 if (!(deviceHash.ContainsKey(reader.LocalName)))
                 {
                     deviceHash.Add(reader.LocalName, hand);
@@ -112,15 +110,14 @@ namespace ExperiScope
                 {
                     int amount = int.Parse(reader.GetAttribute("value"));
                     string scopeString = reader.GetAttribute("scope");
-                    Scope scopeVal = Scope.Command;// command is the general command that governs all wrist.. hence Command scope
+                    Scope scopeVal = Scope.Command;
                     if (scopeString.Equals("task"))
-                        scopeVal = Scope.Task;// each task covers all parts of the wrist including finger tips
+                        scopeVal = Scope.Task;
                     Hand handVal = Hand.Dominant;
                     string deviceName = reader.GetAttribute("device");
                     if (((string)deviceHash[deviceName]).Equals("non_dominant"))
                         handVal = Hand.NonDominant;
                     string hatch = reader.GetAttribute("hatch");
-                    int value = int.Parse(reader.GetAttribute("value"));
                     //reading the time and value 
                     TensionChange tc = new TensionChange(time, amount, scopeVal, handVal, deviceName, hatch);
                     //adding to the end of the list of generalevents.
@@ -135,7 +132,7 @@ namespace ExperiScope
                     Event e = new Event(time, text, error, device);
                     generalEvents.Add(e);
                 }
-                //command event are the rules and commands to run the game such as "timeout" and "mental" which pause everything.
+                //command events are the pointing, marking, gesture, crossing, timeout, mental and homing actions of a device
                 else if (val.Equals("command_event"))
                 {
                     string text = reader.GetAttribute("type");
@@ -143,7 +140,7 @@ namespace ExperiScope
                     CommandEvent ce = new CommandEvent(time, text, false, device);
                     generalEvents.Add(ce);
                 }
-                //two_hand events are the only events which exist under "grip" and its usually in that same segment. it uses both hands.
+                //two_hand events join a dominant and a non-dominant device at one time
                 else if (val.Equals("two_hand_event"))
                 {
                     string domDevice = reader.GetAttribute("dominant_device");
@@ -204,7 +201,7 @@ namespace ExperiScope
         }
 
         //input: Data is basically the pattern and all the information with it as well.
-        //output: float duration which is a length of time in seconds.
+        //output: float duration which is a length of time in milliseconds.
         //this goes through the raw xml file that was parsed and gets all of the information and adds up all the generalEvent's time. and returns it as float
         private float findDuration(Data d)
         {
@@ -251,8 +248,8 @@ namespace ExperiScope
                 }
             }
         }
-        //data structure for Data
-        private Data deepCpy(Data toCopy, String id, String filename)
+        //copies the events, graphs and devices of toCopy into a new element for the given user and file
+        private Data deepCopy(Data toCopy, String id, String filename)
         {
 
             Data myCopy = new Data();
@@ -392,7 +389,7 @@ namespace ExperiScope
 
                 element.Duration = findDuration(element);
                 List<Data> temp = new List<Data>();
-                temp.Add(deepCpy(element, id, filename));
+                temp.Add(deepCopy(element, id, filename));
 
                 element.Elements.Add(id, temp);
 
@@ -433,7 +430,6 @@ namespace ExperiScope
                     if (reader.LocalName.Equals("command_diagram") && !ignore)
                     {
                         //loads the categories
-                        List<float> grid = new List<float>();
                         reader.ReadToDescendant("category");
                         reader.Read();
                         List<string> categories = new List<string>();
@@ -449,18 +445,17 @@ namespace ExperiScope
                             itemHashing += getCharRep(categories[i], itemHash);
                         }
                         //adds all the channels into the list and returns it as a list of channels
-                        List<RawDevice> channels = new List<RawDevice>();
-                        channels = hashDevices(reader);
-                        string startIntesity = "";
+                        List<RawDevice> channels = hashDevices(reader);
+                        string startIntensities = "";
 
 
                         //concatenates the start intensity of every channel
                         foreach (RawDevice rd in channels)
-                            startIntesity += rd.startIntensity;
+                            startIntensities += rd.startIntensity;
 
                         reader.ReadToFollowing("user");
 
-                        string Id = reader.GetAttribute("id");
+                        string id = reader.GetAttribute("id");
 
                         // Reads and sorts events
                         List<GeneralEvent> events = readAndSortEvents(reader);
@@ -492,12 +487,12 @@ namespace ExperiScope
                                 itemHashing += getCharRep(event1.domDevice + event1.nonDomDevice, itemHash);
                             }
                         }
-                        itemHashing += getCharRep(startIntesity, itemHash);
+                        itemHashing += getCharRep(startIntensities, itemHash);
                         //now it puts all the base information inside a hashtable mainly to put all that information on the graph later.
                         Hashtable graphValues = getGraphValues(reader);
 
                         //average out all the instances of a pattern
-                        enterAverage(itemHashing, Id, f.FullName, categories, events, graphValues, error, channels);
+                        enterAverage(itemHashing, id, f.FullName, categories, events, graphValues, error, channels);
                         window.ProgressDialog.BeginInvoke(new MethodInvoker(delegate { window.ProgressDialog.ProgressBar.Increment(1); }));
                     }
                     reader.Close();
@@ -508,7 +503,7 @@ namespace ExperiScope
             calculateOutliers(data.Values);
 
             //prcoesses all the information from the pattern
-            window.Tree.Invoke(new FileTree.processfromData(window.Tree.processFromDataList), data.Values);
+            window.Tree.Invoke(new FileTree.processFromData(window.Tree.processFromDataList), data.Values);
             window.ProgressDialog.BeginInvoke(new MethodInvoker(window.ProgressDialog.Close));
         }
 

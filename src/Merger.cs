@@ -140,14 +140,14 @@ namespace ExperiScope
                             scaleDif1 = data2.RawInfo.PrimaryChanges[leftIndex2].time - point1;
                             leftDif1 = leftTime2 - point1;
                         }
-                        leftTime1 = startRef1 + (float)leftDif1 / scaleDif1 * difference1;
+                        leftTime1 = startRef1 + leftDif1 / scaleDif1 * difference1;
                     }
                     else
-                        leftTime1 = (float)(leftTime1 * data1.Frequency + leftTime2 * data2.Frequency) / data.Frequency;
+                        leftTime1 = (leftTime1 * data1.Frequency + leftTime2 * data2.Frequency) / data.Frequency;
 
                     if (rightIndex1 != rightIndex2)
                     {
-                        float startRef1 = 0, point1 = 0, difference1 = 0, scaleDif1 = 0, leftDif1 = 0;
+                        float startRef1 = 0, point1 = 0, difference1 = 0, scaleDif1 = 0, rightDif1 = 0;
                         if (rightIndex1 > rightIndex2)
                         {
                             if (rightIndex1 > 0)
@@ -157,7 +157,7 @@ namespace ExperiScope
                             }
                             difference1 = primaryTimes[rightIndex1].time - startRef1;
                             scaleDif1 = data1.RawInfo.PrimaryChanges[rightIndex1].time - point1;
-                            leftDif1 = rightTime1 - point1;
+                            rightDif1 = rightTime1 - point1;
                         }
                         else
                         {
@@ -168,15 +168,15 @@ namespace ExperiScope
                             }
                             difference1 = primaryTimes[rightIndex2].time - startRef1;
                             scaleDif1 = data2.RawInfo.PrimaryChanges[rightIndex2].time - point1;
-                            leftDif1 = rightTime2 - point1;
+                            rightDif1 = rightTime2 - point1;
                         }
-                        rightTime1 = startRef1 + (float)leftDif1 / scaleDif1 * difference1;
+                        rightTime1 = startRef1 + rightDif1 / scaleDif1 * difference1;
                     }
                     else
-                        rightTime1 = (float)(rightTime1 * data1.Frequency + rightTime2 * data2.Frequency) / data.Frequency;
+                        rightTime1 = (rightTime1 * data1.Frequency + rightTime2 * data2.Frequency) / data.Frequency;
                     if (leftIndex1 == leftIndex2 && rightIndex1 == rightIndex2)
                     {
-                        origTime = (float)(nonPrimaries1[j].time * data1.Frequency + nonPrimaries2[j].time * data2.Frequency) / data.Frequency;
+                        origTime = (nonPrimaries1[j].time * data1.Frequency + nonPrimaries2[j].time * data2.Frequency) / data.Frequency;
                         nonPrimariesResult.Add(new TensionChange(origTime, nonPrimaries1[j].amount, 
                             nonPrimaries1[j].scope, nonPrimaries1[j].hand, 
                             nonPrimaries1[j].deviceName, nonPrimaries1[j].hatch));
@@ -207,7 +207,7 @@ namespace ExperiScope
             for (int i = 0; i < data1.RawInfo.PrimaryChanges.Count; i++)
             {
                 TensionChange change = data1.RawInfo.PrimaryChanges[i];
-                float avgTime = (float)(data1.RawInfo.PrimaryChanges[i].time * data1.Frequency
+                float avgTime = (data1.RawInfo.PrimaryChanges[i].time * data1.Frequency
                     + data2.RawInfo.PrimaryChanges[i].time * data2.Frequency) / data.Frequency;
                 primaryTimes.Add(new TensionChange(avgTime, change.amount, change.scope, change.hand, change.deviceName, change.hatch));
             }
@@ -215,7 +215,7 @@ namespace ExperiScope
             for (int i = 0; i < data1.RawInfo.CommandEvents.Count; i++)
             {
                 CommandEvent command = data1.RawInfo.CommandEvents[i];
-                float avgTime = (float)(data1.RawInfo.CommandEvents[i].time * data1.Frequency
+                float avgTime = (data1.RawInfo.CommandEvents[i].time * data1.Frequency
                     + data2.RawInfo.CommandEvents[i].time * data2.Frequency) / data.Frequency;
                 commEvents.Add(new CommandEvent(avgTime, command.text, command.error, command.device));
             }
@@ -223,7 +223,7 @@ namespace ExperiScope
             for (int i = 0; i < data1.RawInfo.Events.Count; i++)
             {
                 Event e = data1.RawInfo.Events[i];
-                float avgTime = (float)(data1.RawInfo.Events[i].time * data1.Frequency
+                float avgTime = (data1.RawInfo.Events[i].time * data1.Frequency
                     + data2.RawInfo.Events[i].time * data2.Frequency) / data.Frequency;
                 events.Add(new Event(avgTime, e.text, e.error, e.device));
             }
@@ -231,7 +231,7 @@ namespace ExperiScope
             for (int i = 0; i < data1.RawInfo.TwoHands.Count; i++)
             {
                 TwoHand t = data1.RawInfo.TwoHands[i];
-                float avgTime = (float)(data1.RawInfo.TwoHands[i].time * data1.Frequency
+                float avgTime = (data1.RawInfo.TwoHands[i].time * data1.Frequency
                     + data2.RawInfo.TwoHands[i].time * data2.Frequency) / data.Frequency;
                 twoHands.Add(new TwoHand(t.domDevice, t.nonDomDevice, avgTime));
             }

@@ -50,29 +50,29 @@ namespace ExperiScope
             {
                 if (line != null && !line.Equals(""))
                 {
-                    string[] splitatshit = line.Split('\t');
-                    if (splitatshit[0].Equals("DATA:"))
+                    string[] fields = line.Split('\t');
+                    if (fields[0].Equals("DATA:"))
                     {
-                        menuType = splitatshit[2];
-                        task = splitatshit[1];
-                        freq.Add(task, Int32.Parse(splitatshit[3]));
+                        menuType = fields[2];
+                        task = fields[1];
+                        freq.Add(task, Int32.Parse(fields[3]));
                     }
-                    else if (splitatshit[0].Equals("PEN_SPEED:"))
+                    else if (fields[0].Equals("PEN_SPEED:"))
                     {
-                        penSpeeds = new float[splitatshit.Length - 1];
+                        penSpeeds = new float[fields.Length - 1];
                         for (int i = 0, j = 1; i < penSpeeds.Length; i++, j++)
                         {
-                            splitatshit[j].Replace("\r", "");
-                            penSpeeds[i] = Single.Parse(splitatshit[j]);
+                            fields[j].Replace("\r", "");
+                            penSpeeds[i] = Single.Parse(fields[j]);
                         }
                     }
-                    else if (splitatshit[0].Equals("PUCK_SPEED:")) // This is the last part of data
+                    else if (fields[0].Equals("PUCK_SPEED:")) // This is the last part of data
                     {
-                        puckSpeeds = new float[splitatshit.Length - 1];
+                        puckSpeeds = new float[fields.Length - 1];
                         for (int i = 0, j = 1; i < puckSpeeds.Length; i++, j++)
                         {
-                            splitatshit[j].Replace("\r", "");
-                            puckSpeeds[i] = Single.Parse(splitatshit[j]);
+                            fields[j].Replace("\r", "");
+                            puckSpeeds[i] = Single.Parse(fields[j]);
                         }
 
                         createFile(fileNo, patternString, (int)freq[task], frequency, task, menuType, times, penSpeeds, puckSpeeds);
@@ -80,13 +80,13 @@ namespace ExperiScope
                     }
                     else
                     {
-                        patternString = splitatshit[0];
-                        frequency = Int32.Parse(splitatshit[1]);
-                        times = new int[splitatshit.Length - 2];
+                        patternString = fields[0];
+                        frequency = Int32.Parse(fields[1]);
+                        times = new int[fields.Length - 2];
                         for (int i = 0, j = 2; i < times.Length; i++, j++)
                         {
-                            splitatshit[j].Replace("\r", "");
-                            times[i] = (int)Math.Round(Single.Parse(splitatshit[j]));
+                            fields[j].Replace("\r", "");
+                            times[i] = (int)Math.Round(Single.Parse(fields[j]));
                         }
                     }
                 }

@@ -90,12 +90,6 @@ namespace ExperiScope
 			this.text = text;
 			this.error = error;
 
-			System.Drawing.Color c;
-			if (error)
-				c = System.Drawing.Color.Red;
-			else
-				c = System.Drawing.Color.Lavender;
-
 			device = deviceIn;
 			xVal = device.Grid.convertTimeToX(time);
 			this.pen = pen;
