@@ -67,7 +67,7 @@ namespace ExperiScope
         static public Bitmap visual = Properties.Resources.visual3;
         static public Bitmap twohanded = Properties.Resources.twohanded;
 
-        static public Bitmap[] IconNames = {marking,
+        static public Bitmap[] IconImages = {marking,
                                             gesture,
                                             pointing,
                                             crossing,

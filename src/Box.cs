@@ -4,8 +4,8 @@ using System.Windows.Forms;
 /// <summary>
 /// Box.cs
 /// 
-/// This is basically what you see at the top when you click on a user behavior 
-/// description. Options to modify items are typed in this box to change the view.
+/// The text box that opens over a special event's text or a grid's category label
+/// when the text tool clicks it; Return sets the typed text on that object.
 /// </summary>
 namespace ExperiScope
 {

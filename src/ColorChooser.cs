@@ -6,7 +6,7 @@ namespace ExperiScope {
     public class ColorChooser : Panel {
 
         private ColorDialog colorDialog;
-        private SolidBrush b;
+        private SolidBrush brush;
 
         public ColorChooser() {
             this.Width = 20; this.Height = 20;
@@ -17,12 +17,12 @@ namespace ExperiScope {
             colorDialog.CustomColors = new int[] { Color.DarkMagenta.ToArgb() };
             this.MouseDown += new MouseEventHandler(ColorChooser_MouseDown);
             this.Paint += new PaintEventHandler(ColorChooser_Paint);
-            b = new SolidBrush(Color.DarkMagenta);
+            brush = new SolidBrush(Color.DarkMagenta);
         }
 
         void ColorChooser_MouseDown(object sender, MouseEventArgs e) {
             if (colorDialog.ShowDialog() == DialogResult.OK) {
-                b.Color = colorDialog.Color;
+                brush.Color = colorDialog.Color;
                 this.Refresh();
             }
         }
@@ -33,7 +33,7 @@ namespace ExperiScope {
 
         void ColorChooser_Paint(object sender, PaintEventArgs e) {
             ControlPaint.DrawBorder3D(e.Graphics, this.ClientRectangle, Border3DStyle.Sunken, Border3DSide.All);
-            e.Graphics.FillRectangle(b, 5, 5, this.Width - 10, this.Height - 10);
+            e.Graphics.FillRectangle(brush, 5, 5, this.Width - 10, this.Height - 10);
         }
     }
 }

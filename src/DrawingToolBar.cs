@@ -144,7 +144,6 @@ namespace ExperiScope
             this.hatch.ToolTipText = "Draw a hatch";
 
             this.align.CheckOnClick = true;
-            this.align.CheckOnClick = true;
 
             this.crossing.CheckOnClick = true;
             this.crossing.ToolTipText = "Crossing";
@@ -172,7 +171,7 @@ namespace ExperiScope
             colorButton = new ToolStripButton();
             colorButton.BackColor = Color.DarkMagenta;
 
-            colorButton.Click += new EventHandler(l_Click);
+            colorButton.Click += new EventHandler(colorButton_Click);
             this.Items.Add(colorButton);
 
             this.BackColor = System.Windows.Forms.Control.DefaultBackColor;
@@ -180,7 +179,7 @@ namespace ExperiScope
             this.ItemClicked += new ToolStripItemClickedEventHandler(DrawingToolBar_ItemClicked);
         }
 
-        private void l_Click(object sender, EventArgs e)
+        private void colorButton_Click(object sender, EventArgs e)
         {
             if (this.colorDialog.ShowDialog() == DialogResult.OK)
             {

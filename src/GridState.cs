@@ -27,7 +27,7 @@ namespace ExperiScope
         private ExperiScope.State state;
         private List<Line> linesDrawn;
         private int shiftVal;
-        private MouseButtons mouseDown;
+        private MouseButtons mouseState;
         private SpecialEvent eventToRemove;
         private ActionIcon currentlyDraggedIcon;
         private Line currVertLine;
@@ -53,8 +53,8 @@ namespace ExperiScope
         }
         public MouseButtons MouseState
         {
-            get { return mouseDown; }
-            set { mouseDown = value; }
+            get { return mouseState; }
+            set { mouseState = value; }
         }
         public List<Line> LinesDrawn
         {

@@ -71,16 +71,15 @@ namespace ExperiScope
                 e.Graphics.DrawLine(this.mouseOverPen, this.mouseOverX, 0, mouseOverX, rulerHeight);
             float height2 = rulerHeight + 1;
             float width = 2 * this.widthDivision;
-            float width2 = 2 * widthDivision;
             float x = 50 + width;
             int t = time;
 
             while (x < this.Width)
             {
                 SizeF stringSize2 = e.Graphics.MeasureString(t.ToString(), this.Font);
-                if (stringSize2.Width <= width2
+                if (stringSize2.Width <= width
                     || Math.Abs(t % 400) == 200
-                    || (stringSize2.Width <= width2 + 2 && t < 0))
+                    || (stringSize2.Width <= width + 2 && t < 0))
                 {
                     e.Graphics.DrawString(t.ToString(), this.Font, brush, x - stringSize2.Width / 2, height2);
                 }

@@ -60,7 +60,7 @@ namespace ExperiScope
             float x;
             float y;
 
-            List<PointF> quad = new List<PointF>();
+            List<PointF> converted = new List<PointF>();
 
             foreach (PointF point in points)
             {
@@ -73,9 +73,9 @@ namespace ExperiScope
                 if (y > maxY)
                     maxY = y;
 
-                quad.Add(new PointF(x, y));
+                converted.Add(new PointF(x, y));
             }
-            this.points = quad;
+            this.points = converted;
         }
 
         public SpeedGraph(Device deviceIn, Grid gridIn, List<PointF> truePoints, List<PointF> percentagePoints, float lastTimeIn)
@@ -91,14 +91,14 @@ namespace ExperiScope
 
         public void paintTo(Graphics graphics, int offsetX, int offsetY)
         {
-            PointF[] quad = new PointF[points.Count];
+            PointF[] shifted = new PointF[points.Count];
             for (int i = 0; i < points.Count; i++)
             {
-                quad[i] = new PointF(points[i].X + offsetX, points[i].Y + offsetY);
+                shifted[i] = new PointF(points[i].X + offsetX, points[i].Y + offsetY);
             }
-            graphics.DrawCurve(pen, quad, 0.2f);
+            graphics.DrawCurve(pen, shifted, 0.2f);
 
-            foreach (PointF point in quad)
+            foreach (PointF point in shifted)
             {
                 graphics.DrawEllipse(pen, new RectangleF(point.X - 1, point.Y - 1, 2, 2));
             }

@@ -50,7 +50,7 @@ namespace ExperiScope
         {
             get { return tree; }
         }
-        #region Constructer
+        #region Constructor
         public TaxonomyWindow()
         {
             AllowDrop = true;
@@ -163,31 +163,31 @@ namespace ExperiScope
             MenuItem mnuView = new MenuItem("View");
             MenuItem buildTreeMenu = new MenuItem("Import...");
             MenuItem tabsMenu = new MenuItem("Export...");
-            MenuItem seperator2 = new MenuItem("-");
-            MenuItem seperator3 = new MenuItem("-");
-            MenuItem seperator4 = new MenuItem("-");
+            MenuItem separator2 = new MenuItem("-");
+            MenuItem separator3 = new MenuItem("-");
+            MenuItem separator4 = new MenuItem("-");
 
             fileMenuItem.Index = 0;
             fileMenuItem.MenuItems.AddRange(new MenuItem[10] { printPreview, printPapers, fileExit, 
-                                                               fileSaveMenu,fileOpenMenu, seperator2, seperator3, seperator4, buildTreeMenu, tabsMenu });
+                                                               fileSaveMenu,fileOpenMenu, separator2, separator3, separator4, buildTreeMenu, tabsMenu });
 
             fileOpenMenu.Index = 0;
             fileOpenMenu.Click += new EventHandler(menuOpen_Click);
             fileSaveMenu.Index = 1;
             fileSaveMenu.Click += new EventHandler(menuSave_Click);
-            seperator4.Index = 2;
+            separator4.Index = 2;
            
             printPreview.Index = 3;
             printPreview.Click += new EventHandler(menuPrintPreview_Click);
             printPapers.Index = 4;
             printPapers.Click += new EventHandler(menuPrint_Click);
-            seperator2.Index = 5;
+            separator2.Index = 5;
             buildTreeMenu.Index = 6;
             buildTreeMenu.Click += new EventHandler(buildTree);
 
             tabsMenu.Index = 7;
             tabsMenu.Click += new EventHandler(tabs_Click);
-            seperator3.Index = 8;
+            separator3.Index = 8;
 
             fileExit.Index = 9;
             fileExit.Click += new EventHandler(menuFileExit_Click);
@@ -305,7 +305,7 @@ namespace ExperiScope
             d.TopMost = true;
         }
 
-        /// <summary>Main algorithm.</summary>
+        /// <summary>Unpacks the two libraries beside the program, then runs the main window.</summary>
         [STAThread]
         public static void Main()
         {

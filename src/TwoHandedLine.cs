@@ -4,13 +4,13 @@ namespace ExperiScope
 {
     public class TwoHandedLine : Line
     {
-        private Pen EndPointPen;
+        private Pen endPointPen;
         public TwoHandedLine(PointF startIn, PointF endIn, Color colorIn, bool increase)
             : base(startIn, endIn, colorIn, increase)
         {
             Pen = new Pen(colorIn, .5f);
             Pen.DashStyle = DashStyle.Dash;
-            EndPointPen = new Pen(Color.Black, .5f);
+            endPointPen = new Pen(Color.Black, .5f);
             StartConnect = EndConnect = null;
         }
 
@@ -19,7 +19,7 @@ namespace ExperiScope
         {
             Pen.Width = .5f;
             Pen.DashStyle = DashStyle.Dash;
-            EndPointPen = new Pen(Color.Black, .5f);
+            endPointPen = new Pen(Color.Black, .5f);
             StartConnect = EndConnect = null;
         }
 
@@ -30,8 +30,8 @@ namespace ExperiScope
             PointF start = new PointF(StartPoint.X + offsetX, StartPoint.Y + offsetY);
             PointF end = new PointF(EndPoint.X + offsetX, EndPoint.Y + offsetY);
 
-            graphics.DrawEllipse(EndPointPen, start.X - 5, start.Y - 5, 10, 10);
-            graphics.DrawEllipse(EndPointPen, end.X - 5, end.Y - 5, 10, 10);
+            graphics.DrawEllipse(endPointPen, start.X - 5, start.Y - 5, 10, 10);
+            graphics.DrawEllipse(endPointPen, end.X - 5, end.Y - 5, 10, 10);
 
             graphics.DrawLine(Pen, start, end);
 
