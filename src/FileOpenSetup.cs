@@ -122,11 +122,12 @@ namespace ExperiScope {
                 float maxY = findMaxY(points);
                 float minY = findMinY(points);
 
+                float rangeX = maxX > minX ? maxX - minX : 1;
                 foreach (PointF p in points)
-                    if (maxY != 0)
-                        normalized.Add(new PointF((p.X - minX) / maxX, ((int)(p.Y - minY)) / maxY));
+                    if (maxY != minY)
+                        normalized.Add(new PointF((p.X - minX) / rangeX, (p.Y - minY) / (maxY - minY)));
                     else
-                        normalized.Add(new PointF((p.X - minX) / maxX, 0));
+                        normalized.Add(new PointF((p.X - minX) / rangeX, 0));
 
                 SpeedGraph s = new SpeedGraph((Device)devices[key], grid,
                     points, normalized, data.Duration);
@@ -152,11 +153,12 @@ namespace ExperiScope {
                 float minX = findMinX(points);
                 float maxY = findMaxY(points);
                 float minY = findMinY(points);
+                float rangeX = maxX > minX ? maxX - minX : 1;
                 foreach (PointF p in points)
-                    if (maxY != 0)
-                        normalized.Add(new PointF((p.X - minX) / maxX, ((int)(p.Y - minY)) / maxY));
+                    if (maxY != minY)
+                        normalized.Add(new PointF((p.X - minX) / rangeX, (p.Y - minY) / (maxY - minY)));
                     else
-                        normalized.Add(new PointF((p.X - minX) / maxX, 0));
+                        normalized.Add(new PointF((p.X - minX) / rangeX, 0));
 
                 reader.Read();
                 SpeedGraph s = new SpeedGraph((Device)devices[device], grid,
@@ -329,9 +331,9 @@ namespace ExperiScope {
             int remainder = (int)Math.Round(time) % 50;
             int rounded;
             if (remainder < 25)
-                rounded = (int)(time - remainder);
+                rounded = (int)(Math.Round(time) - remainder);
             else
-                rounded = (int)(time + (50 - remainder));
+                rounded = (int)(Math.Round(time) + (50 - remainder));
             return rounded;
         }
     }

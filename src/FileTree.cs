@@ -95,7 +95,7 @@ namespace ExperiScope {
                     return -1;
                 if (node1.StdDev == node2.StdDev)
                     return String.Compare(node1.Text, node2.Text);
-                return (int)Math.Round(node1.StdDev - node2.StdDev);
+                return node1.StdDev.CompareTo(node2.StdDev);
             }
         }
         private class DurComparer : ITreeListViewItemComparer {
@@ -123,7 +123,7 @@ namespace ExperiScope {
                     return -1;
                 if (node1.Duration == node2.Duration)
                     return String.Compare(node1.Text, node2.Text);
-                return (int)(node1.Duration - node2.Duration);
+                return node1.Duration.CompareTo(node2.Duration);
             }
         }
 
@@ -532,7 +532,7 @@ namespace ExperiScope {
             while(!reader.IsStartElement() && !reader.EOF)
             {
                 if (reader.LocalName.Equals("category"))
-                    categories.Remove(categories[categories.Count-1]);
+                    categories.RemoveAt(categories.Count-1);
                 reader.Read();          
             }
             

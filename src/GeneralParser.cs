@@ -166,7 +166,8 @@ namespace ExperiScope
             string deviceName;
             List<PointF> lvValues = new List<PointF>();
 
-            reader.ReadToFollowing("graph_data");
+            if (!reader.LocalName.Equals("graph_data"))
+                reader.ReadToFollowing("graph_data");
             deviceName = reader.GetAttribute("device");
             //reader goes right into graph_data element
             reader.Read();
@@ -415,87 +416,93 @@ namespace ExperiScope
                 {
                     //open XML file
                     XmlTextReader reader = new XmlTextReader(f.FullName);
-                    reader.XmlResolver = null;
-                    reader.WhitespaceHandling = WhitespaceHandling.None;
-                    reader.MoveToContent();
-                    String itemHashing = "";
-                    //error-checking before loading the categories
-                    string ignoreAttribute = reader.GetAttribute("ignore");
-                    bool ignore = false;
-                    bool error = false;
-                    if (ignoreAttribute != null)
-                        ignore = Boolean.Parse(ignoreAttribute);
-
-                    //the pattern name is called command_diagram
-                    if (reader.LocalName.Equals("command_diagram") && !ignore)
+                    try
                     {
-                        //loads the categories
-                        reader.ReadToDescendant("category");
-                        reader.Read();
-                        List<string> categories = new List<string>();
-                        while (!(reader.EOF) && !(reader.LocalName.Equals("devices")))
+                        reader.XmlResolver = null;
+                        reader.WhitespaceHandling = WhitespaceHandling.None;
+                        reader.MoveToContent();
+                        String itemHashing = "";
+                        //error-checking before loading the categories
+                        string ignoreAttribute = reader.GetAttribute("ignore");
+                        bool ignore = false;
+                        bool error = false;
+                        if (ignoreAttribute != null)
+                            ignore = Boolean.Parse(ignoreAttribute);
+
+                        //the pattern name is called command_diagram
+                        if (reader.LocalName.Equals("command_diagram") && !ignore)
                         {
-                            categories.Add(reader.LocalName);
+                            //loads the categories
+                            reader.ReadToDescendant("category");
                             reader.Read();
-                        }
-                        //hashing for a pattern instance 
-                        for (int i = 0; i < categories.Count; i++)
-                        {
-                            //gets the character representation as in abc to signify which category goes first
-                            itemHashing += getCharRep(categories[i], itemHash);
-                        }
-                        //adds all the channels into the list and returns it as a list of channels
-                        List<RawDevice> channels = hashDevices(reader);
-                        string startIntensities = "";
-
-
-                        //concatenates the start intensity of every channel
-                        foreach (RawDevice rd in channels)
-                            startIntensities += rd.startIntensity;
-
-                        reader.ReadToFollowing("user");
-
-                        string id = reader.GetAttribute("id");
-
-                        // Reads and sorts events
-                        List<GeneralEvent> events = readAndSortEvents(reader);
-                        foreach (GeneralEvent ge in events)
-                        {
-                            if (ge is TensionChange)
+                            List<string> categories = new List<string>();
+                            while (!(reader.EOF) && !(reader.LocalName.Equals("devices")))
                             {
-                                TensionChange event1 = (TensionChange)ge;
-                                // tension change: creating a string just displaying a tension change along with its intensity.
-                                itemHashing += getCharRep(event1.amount.ToString() + event1.deviceName, itemHash);
+                                categories.Add(reader.LocalName);
+                                reader.Read();
                             }
-                            else if (ge is Event)
+                            //hashing for a pattern instance 
+                            for (int i = 0; i < categories.Count; i++)
                             {
-                                Event event1 = (Event)ge;
-                                //error event hashing. Basically it find any error events that occured during the pattern
-                                if (event1.error)
+                                //gets the character representation as in abc to signify which category goes first
+                                itemHashing += getCharRep(categories[i], itemHash);
+                            }
+                            //adds all the channels into the list and returns it as a list of channels
+                            List<RawDevice> channels = hashDevices(reader);
+                            string startIntensities = "";
+
+
+                            //concatenates the start intensity of every channel
+                            foreach (RawDevice rd in channels)
+                                startIntensities += rd.startIntensity;
+
+                            reader.ReadToFollowing("user");
+
+                            string id = reader.GetAttribute("id");
+
+                            // Reads and sorts events
+                            List<GeneralEvent> events = readAndSortEvents(reader);
+                            foreach (GeneralEvent ge in events)
+                            {
+                                if (ge is TensionChange)
                                 {
-                                    error = true;
-                                    itemHashing += getCharRep(event1.text + event1.device, itemHash);
+                                    TensionChange event1 = (TensionChange)ge;
+                                    // tension change: creating a string just displaying a tension change along with its intensity.
+                                    itemHashing += getCharRep(event1.amount.ToString() + event1.deviceName, itemHash);
                                 }
-                                //continues to hash events
-                                else if (event1 is CommandEvent)
-                                    itemHashing += getCharRep(event1.text + event1.device, itemHash);
+                                else if (ge is Event)
+                                {
+                                    Event event1 = (Event)ge;
+                                    //error event hashing. Basically it find any error events that occured during the pattern
+                                    if (event1.error)
+                                    {
+                                        error = true;
+                                        itemHashing += getCharRep(event1.text + event1.device, itemHash);
+                                    }
+                                    //continues to hash events
+                                    else if (event1 is CommandEvent)
+                                        itemHashing += getCharRep(event1.text + event1.device, itemHash);
+                                }
+                                else if (ge is TwoHand)
+                                {
+                                    //continues to hash the events
+                                    TwoHand event1 = (TwoHand)ge;
+                                    itemHashing += getCharRep(event1.domDevice + event1.nonDomDevice, itemHash);
+                                }
                             }
-                            else if (ge is TwoHand)
-                            {
-                                //continues to hash the events
-                                TwoHand event1 = (TwoHand)ge;
-                                itemHashing += getCharRep(event1.domDevice + event1.nonDomDevice, itemHash);
-                            }
-                        }
-                        itemHashing += getCharRep(startIntensities, itemHash);
-                        //now it puts all the base information inside a hashtable mainly to put all that information on the graph later.
-                        Hashtable graphValues = getGraphValues(reader);
+                            itemHashing += getCharRep(startIntensities, itemHash);
+                            //now it puts all the base information inside a hashtable mainly to put all that information on the graph later.
+                            Hashtable graphValues = getGraphValues(reader);
 
-                        //average out all the instances of a pattern
-                        enterAverage(itemHashing, id, f.FullName, categories, events, graphValues, error, channels);
-                        window.ProgressDialog.BeginInvoke(new MethodInvoker(delegate { window.ProgressDialog.ProgressBar.Increment(1); }));
+                            //average out all the instances of a pattern
+                            enterAverage(itemHashing, id, f.FullName, categories, events, graphValues, error, channels);
+                            window.ProgressDialog.BeginInvoke(new MethodInvoker(delegate { window.ProgressDialog.ProgressBar.Increment(1); }));
+                        }
                     }
-                    reader.Close();
+                    finally
+                    {
+                        reader.Close();
+                    }
                 }
 
             }

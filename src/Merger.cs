@@ -73,7 +73,7 @@ namespace ExperiScope
 
         private int compareEvent(GeneralEvent e1, GeneralEvent e2)
         {
-            return (int)(e1.time - e2.time);
+            return e1.time.CompareTo(e2.time);
         }
 
         private void mergeNonPrimaries()

@@ -1,5 +1,7 @@
+using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -46,6 +48,23 @@ namespace ExperiScope.Tests
                 two.DeviceKey.paintTo(graphics, 0, 0);
             Assert.Equal(new[] { Color.Green.ToArgb(), Color.Red.ToArgb() },
                 new[] { key.GetPixel(15, 5).ToArgb(), key.GetPixel(15, 25).ToArgb() });
+
+            // a third trial with a later command and a higher speed: the averaged times fall on
+            // the 50 ms ticks, the averaged speeds keep their fractions
+            string folder = Helpers.TempFolder();
+            string log = File.ReadAllText(Path.Combine(Helpers.Data, "menu_marking_user1.xml"));
+            File.WriteAllText(Path.Combine(folder, "1.xml"), log);
+            File.WriteAllText(Path.Combine(folder, "2.xml"), log.Replace("id=\"1\"", "id=\"2\""));
+            File.WriteAllText(Path.Combine(folder, "3.xml"), log.Replace("id=\"1\"", "id=\"3\"").Replace("time=\"300\"", "time=\"350\"").Replace("y_value=\"40\"", "y_value=\"41\""));
+            window = Helpers.Import(folder, Path.Combine(Helpers.TempFolder(), "s.xml"));
+            pattern = Helpers.Find(window.Tree.Items, "menu", "marking", "correct", "kpkvlrrv");
+            pattern.selectAndView(window, new Diagram(), false);
+            grid = pattern.GridsShown[0];
+            Assert.All(grid.Lines.Lines, line => Assert.Equal(0, (line.StartPoint.X - 2 * grid.WidthDivision) % (grid.WidthDivision / 2f)));
+            SpeedGraph speed = grid.SpeedGraphs[0];
+            float top = speed.RawPoints.Max(point => point.Y);
+            for (int i = 0; i < speed.Points.Count; i++)
+                Assert.Equal(grid.BottomDomLineY - speed.RawPoints[i].Y / top * grid.DominantHeight, speed.Points[i].Y, 3);
         }
 
         [Fact]

@@ -78,6 +78,19 @@ namespace ExperiScope.Tests
             FileTreeNode merged = Helpers.Find(correct.Items, "Merged");
             Assert.Equal(2, merged.Frequency);
             Assert.Equal(6, merged.Data.RawInfo.AllEvents.Count);
+
+            // a command at the same time as a change in one trial, a millisecond before it in two others
+            folder = Helpers.TempFolder();
+            trial = "<command_diagram><category/><menu/><devices><pen hand=\"dominant\" start_intensity=\"0\" color=\"Blue\" primary=\"true\"/></devices>" +
+                "<user id=\"1\"><interactions><tension_change time=\"0\" value=\"1\" scope=\"task\" device=\"pen\"/>{0}</interactions></user></command_diagram>";
+            File.WriteAllText(Path.Combine(folder, "together.xml"), string.Format(trial, "<tension_change time=\"500\" value=\"-1\" scope=\"task\" device=\"pen\"/><command_event time=\"0\" type=\"pointing\" device=\"pen\"/>"));
+            for (int user = 2; user <= 3; user++)
+                File.WriteAllText(Path.Combine(folder, "before" + user + ".xml"), string.Format(trial, "<command_event time=\"500\" type=\"homing\" device=\"pen\"/><tension_change time=\"1\" value=\"-1\" scope=\"task\" device=\"pen\"/>").Replace("\"1\"><inter", "\"" + user + "\"><inter"));
+            tree = Helpers.Import(folder, Path.Combine(Helpers.TempFolder(), "s.xml")).Tree;
+            correct = Helpers.Find(tree.Items, "menu", "correct");
+            Drop(tree, (FileTreeNode)correct.Items[0], (FileTreeNode)correct.Items[1]);
+            merged = Helpers.Find(correct.Items, "Merged");
+            Assert.All(merged.Data.RawInfo.AllEvents, e => Assert.True(e.time >= 0));
         }
 
         [Fact]
@@ -120,6 +133,14 @@ namespace ExperiScope.Tests
                 Helpers.Call(tree, typeof(FileTree), sorts[i, 0], null, EventArgs.Empty);
                 Assert.Equal(sorts[i, 1], Children(correct));
             }
+
+            // std devs less than one apart
+            double[] stdDevs = { 10.6, 10.2, 10.0 };
+            for (int i = 0; i < 3; i++)
+                ((FileTreeNode)correct.Items[i]).setStdDev(stdDevs[i]);
+            Helpers.Set(tree, "nodeToSort", correct);
+            Helpers.Call(tree, typeof(FileTree), "stdDev_Click", null, EventArgs.Empty);
+            Assert.Equal("kpkvlrrv kpkvcrrv kcr", Children(correct));
         }
 
         [Fact]

@@ -67,15 +67,30 @@ namespace ExperiScope.Tests
             TaxonomyWindow window = Helpers.Import(Helpers.Data, structure);
             string imported = Describe(window.Tree.Items);
 
-            // what File > Open does after its dialog
+            FileTree tree = Open(window, structure);
+            Assert.Equal(imported, Describe(tree.Items));
+            Assert.Same(tree, tree.Parent.GetChildAtPoint(new System.Drawing.Point(5, 5), GetChildAtPointSkip.Invisible));
+
+            // a category inside one of the same name, then a category beside it
+            string folder = Helpers.TempFolder();
+            string log = File.ReadAllText(Path.Combine(Helpers.Data, "menu_marking_user1.xml"));
+            File.WriteAllText(Path.Combine(folder, "inner.xml"), log.Replace("<marking/>", "<marking/><menu/>"));
+            File.WriteAllText(Path.Combine(folder, "beside.xml"), log.Replace("<marking/>", "<marking/><zoom/>"));
+            Helpers.Import(folder, structure);
+            tree = Open(window, structure);
+            FileTreeNode beside = (FileTreeNode)Helpers.Find(tree.Items, "menu", "marking", "zoom", "correct", "kpkvlrrv", "user=1").Items[0];
+            Assert.Equal("menu : marking : zoom : correct", beside.Data.Category);
+        }
+
+        /// <summary>What File > Open does after its dialog.</summary>
+        private static FileTree Open(TaxonomyWindow window, string structure)
+        {
             FileTree tree = new FileTree(window, structure);
             Helpers.Set(window, "tree", tree);
             window.addFileTree(tree);
             tree.SaveFileLocation = structure;
             tree.processWithStructureFile();
-
-            Assert.Equal(imported, Describe(tree.Items));
-            Assert.Same(tree, tree.Parent.GetChildAtPoint(new System.Drawing.Point(5, 5), GetChildAtPointSkip.Invisible));
+            return tree;
         }
 
         private static string Describe(TreeListViewItemCollection nodes)
