@@ -147,6 +147,13 @@ namespace ExperiScope
 
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && BackgroundImage != null)
+                BackgroundImage.Dispose();
+            base.Dispose(disposing);
+        }
+
         public void setDraggable()
         {
             draggable = true;

@@ -37,6 +37,7 @@ namespace ExperiScope
 
         protected override void OnMouseEnter(EventArgs e)
         {
+            base.OnMouseEnter(e);
             this.Focus();
         }
 

@@ -74,6 +74,7 @@ namespace ExperiScope
 
 				height += 20;
 			}
+			pen.Dispose();
 
 			this.Width = 32 + (int)largestWidth;
 		}

@@ -369,7 +369,9 @@ namespace ExperiScope {
 
         private void createOrEditSpecialEvent(bool allowCreate, int X, int Y) {
             state.CurrState = State.ChangingText;
-            Hashtable textRectHash = specialEvents.textRectangles(CreateGraphics());
+            Graphics graphics = CreateGraphics();
+            Hashtable textRectHash = specialEvents.textRectangles(graphics);
+            graphics.Dispose();
             bool found = false;
             foreach (RectangleF rect in textRectHash.Keys) {
                 if (rect.Contains(new Point(X, Y))) {
@@ -586,7 +588,9 @@ namespace ExperiScope {
             Point currMousePoint = new Point(X, Y);
             
             if (DrawingToolBar.ToolBar.IconSelected == DrawType.Texting) {
-                Hashtable textRectHash = specialEvents.textRectangles(CreateGraphics());
+                Graphics graphics = CreateGraphics();
+                Hashtable textRectHash = specialEvents.textRectangles(graphics);
+                graphics.Dispose();
                 SpecialEvent ev = null;
                 foreach (RectangleF rect in textRectHash.Keys) {
                     if (rect.Contains(currMousePoint)) {
@@ -626,7 +630,7 @@ namespace ExperiScope {
         private void hideGraph_Click(object sender, EventArgs e) {
 			SpeedGraph removeMeGraph = null;
 			foreach (SpeedGraph g in graphs) {
-				if (((MenuItem)sender).Text.Contains(g.Device.Name)) {
+				if (((MenuItem)sender).Text.Split(new char[] { ' ' }, 2)[1] == g.Device.Name + " Speed Graph") {
 					removeMeGraph = g;
 					break;
 				}
@@ -1082,7 +1086,7 @@ namespace ExperiScope {
 
         public String convertYToIntensity(float Y) {
             Y /= Diagram.HeightDivision;
-            if (Y > 10 && Y < 16) { Y -= 11; } else if (Y > 16) { Y -= 16; } else if (Y < 6) { Y = 5 - Y; } else { Y = 10-Y; }
+            if (Y > 10 && Y < 16) { Y -= 11; } else if (Y >= 16) { Y -= 16; } else if (Y < 6) { Y = 5 - Y; } else { Y = 10-Y; }
             if (Y == 4) return "+inf";
             else return Y.ToString(); 
         }

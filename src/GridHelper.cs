@@ -186,6 +186,7 @@ namespace ExperiScope
             SolidBrush brush = new SolidBrush(Color.Black);
             g.DrawString(grid.Category, grid.CategoryLabel.Font, brush,
                 grid.CategoryLabel.Left + offsetX, offsetY - 15);
+            brush.Dispose();
         }
 
         public virtual void drawUserDrawnLines(Graphics graphics, int offsetX, int offsetY)
@@ -260,7 +261,7 @@ namespace ExperiScope
                     this.differentScopesSameX(line1.EndPoint, line2.EndPoint))
                 {
                     x = line1.EndPoint.X;
-                    if (line1.StartPoint.Y <= grid.BottomDomLineY)
+                    if (line1.EndPoint.Y <= grid.BottomDomLineY)
                         y = grid.TopLineY;
                     else
                         y = grid.BottomDomLineY + Diagram.HeightDivision;

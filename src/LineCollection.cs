@@ -126,7 +126,7 @@ namespace ExperiScope
 
         private int compareLines(Line line1, Line line2)
         {
-            return (int)(Math.Min(line1.StartPoint.X, line1.EndPoint.X) - Math.Min(line2.StartPoint.X, line2.EndPoint.X));
+            return Math.Min(line1.StartPoint.X, line1.EndPoint.X).CompareTo(Math.Min(line2.StartPoint.X, line2.EndPoint.X));
         }
 
         public void Remove(Line l)
@@ -298,7 +298,8 @@ namespace ExperiScope
                                 for (j = i + 1; j < ls.Count && !ls[j].isVertical() && !(ls[j] is TwoHandedLine); j++)
                                 { }
                                 if (j < ls.Count && ls[j].isVertical() && !(ls[j].Hatch != null && ls[i].Hatch != null && (ls[i].Hatch == null || ls[j].Hatch == ls[i].Hatch)))
-                                    graphics.FillRectangle(new HatchBrush(HatchStyle.Percent10, ls[i].Pen.Color, Color.Transparent), ls[i].StartPoint.X + offsetX, Math.Min(ls[i].StartPoint.Y, ls[i].EndPoint.Y) + offsetY, ls[j].StartPoint.X - ls[i].StartPoint.X, ls[i].height());
+                                    using (HatchBrush hatchBrush = new HatchBrush(HatchStyle.Percent10, ls[i].Pen.Color, Color.Transparent))
+                                        graphics.FillRectangle(hatchBrush, ls[i].StartPoint.X + offsetX, Math.Min(ls[i].StartPoint.Y, ls[i].EndPoint.Y) + offsetY, ls[j].StartPoint.X - ls[i].StartPoint.X, ls[i].height());
                             }
                         }
                     }
@@ -313,7 +314,8 @@ namespace ExperiScope
                                 for (j = i + 1; j < ls.Count && !ls[j].isVertical() && !(ls[j] is TwoHandedLine); j++)
                                 { }
                                 if (j < ls.Count && ls[j].isVertical() && !(ls[j].Hatch != null && ls[i].Hatch != null && ls[j].Hatch == ls[i].Hatch))
-                                    graphics.FillRectangle(new HatchBrush(HatchStyle.Percent10, ls[i].Pen.Color, Color.Transparent), ls[i].StartPoint.X + offsetX, Math.Min(ls[i].StartPoint.Y, ls[i].EndPoint.Y) + offsetY, ls[j].StartPoint.X - ls[i].StartPoint.X, ls[i].height());
+                                    using (HatchBrush hatchBrush = new HatchBrush(HatchStyle.Percent10, ls[i].Pen.Color, Color.Transparent))
+                                        graphics.FillRectangle(hatchBrush, ls[i].StartPoint.X + offsetX, Math.Min(ls[i].StartPoint.Y, ls[i].EndPoint.Y) + offsetY, ls[j].StartPoint.X - ls[i].StartPoint.X, ls[i].height());
                             }
                         }
                     }

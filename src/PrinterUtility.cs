@@ -56,6 +56,8 @@ namespace ExperiScope
             doc.PrintPage += new PrintPageEventHandler(doc_PrintPage);
             previewDialog.Document = doc;
             previewDialog.ShowDialog();
+            previewDialog.Dispose();
+            doc.Dispose();
 
         }
         private void doc_PrintPage(object sender, PrintPageEventArgs e)

@@ -32,6 +32,19 @@ namespace ExperiScope
             this.Font = new Font(FontFamily.GenericSerif, 8.5f);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                pen.Dispose();
+                mouseOverPen.Dispose();
+                mouseDownPen.Dispose();
+                brush.Dispose();
+                Font.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         private void diagram_Resize(object sender, EventArgs e)
         {
             this.Width = diagram.Width - diagram.HorizontalScrollOffset;
@@ -142,6 +155,7 @@ namespace ExperiScope
         {
             this.mouseOverX = -1;
             this.mouseDownX = -1;
+            this.mouseButton = MouseButtons.None;
             this.Invalidate();
         }
 
@@ -149,7 +163,7 @@ namespace ExperiScope
         {
             float right = -1;
             float firstOffset = (X - 50) % (widthDivision / 2);
-            if (firstOffset < widthDivision)
+            if (firstOffset < widthDivision / 4f)
                 right = X - firstOffset;
             else
                 right = X + (widthDivision / 2 - firstOffset);

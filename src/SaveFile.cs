@@ -79,115 +79,121 @@ namespace ExperiScope
 
 			// create the writer
 			XmlTextWriter writer = new XmlTextWriter(grid.Data.FileName, Encoding.ASCII);
-			writer.Indentation = 4;
-			writer.Formatting = Formatting.Indented;
-
-			// begin to write the file
-			writer.WriteStartElement("command_diagram");
-			if(grid.Category != null)
-				writer.WriteAttributeString("category", grid.Category);
-			writer.WriteAttributeString("name", grid.Data.Pattern);
-
-			// write the frequency data from the GridData
-			writer.WriteStartElement("frequency_data");
-			writer.WriteAttributeString("frequency", grid.Data.Frequency.ToString());
-			writer.WriteAttributeString("percent", grid.Data.Percent.ToString("N2"));
-			writer.WriteEndElement();
-
-			// write the devices
-			writeDevices(writer, grid);
-
-			// check to see if it is a one or two handed grid
-			string hands = "one handed";
-			if (grid is TwoHandedGrid)
-				hands = "two handed";
-
-			// write what hand this is for
-			writer.WriteStartElement("hands");
-			writer.WriteRaw(hands);
-			writer.WriteEndElement();
-
-			// calculate the end time from the "findEndTime" function
-			writer.WriteStartElement("interval");
-			writer.WriteAttributeString("end_time", (findEndTime(grid)).ToString());
-			foreach(Device d in grid.Devices)
+			try
 			{
-				d.Lines.Sort();
-				foreach(Line line in d.Lines)
+				writer.Indentation = 4;
+				writer.Formatting = Formatting.Indented;
+
+				// begin to write the file
+				writer.WriteStartElement("command_diagram");
+				if(grid.Category != null)
+					writer.WriteAttributeString("category", grid.Category);
+				writer.WriteAttributeString("name", grid.Data.Pattern);
+
+				// write the frequency data from the GridData
+				writer.WriteStartElement("frequency_data");
+				writer.WriteAttributeString("frequency", grid.Data.Frequency.ToString());
+				writer.WriteAttributeString("percent", grid.Data.Percent.ToString("N2"));
+				writer.WriteEndElement();
+
+				// write the devices
+				writeDevices(writer, grid);
+
+				// check to see if it is a one or two handed grid
+				string hands = "one handed";
+				if (grid is TwoHandedGrid)
+					hands = "two handed";
+
+				// write what hand this is for
+				writer.WriteStartElement("hands");
+				writer.WriteRaw(hands);
+				writer.WriteEndElement();
+
+				// calculate the end time from the "findEndTime" function
+				writer.WriteStartElement("interval");
+				writer.WriteAttributeString("end_time", (findEndTime(grid)).ToString());
+				foreach(Device d in grid.Devices)
 				{
-					if (line.slope != 0)
+					d.Lines.Sort();
+					foreach(Line line in d.Lines)
 					{
-						int startTime = grid.convertXtoTime((int)Math.Min(line.StartPoint.X, line.EndPoint.X));
-						int endTime = grid.convertXtoTime((int)Math.Max(line.StartPoint.X, line.EndPoint.X));
-
-						int duration = endTime - startTime;
-
-						// if the devices is a dominant device and it has a positive slope
-						// or it is a non-dominant and has a negative slope
-						// it is an increase event
-						if ((line.slope < 0 && d.Hand == Hand.Dominant) || 
-							(line.slope > 0 && d.Hand == Hand.NonDominant))
+						if (line.slope != 0)
 						{
-							writer.WriteStartElement("tension_increase");
-							writer.WriteAttributeString("time", endTime.ToString());
-						}
-						// everything else that isn't zero, even for non dominants is a decrease event
-						if ((line.slope > 0 && d.Hand == Hand.Dominant) || 
-							(line.slope < 0 && d.Hand == Hand.NonDominant))
-						{
-							writer.WriteStartElement("tension_decrease");
-							writer.WriteAttributeString("time", startTime.ToString());
-						}
-						writer.WriteAttributeString("scope", (grid.yScope(line.StartPoint.Y)).ToString());
-						writer.WriteAttributeString("duration", duration.ToString());
-						writer.WriteAttributeString("device", d.Name);
-						writer.WriteEndElement();
-					}
+							int startTime = grid.convertXtoTime((int)Math.Min(line.StartPoint.X, line.EndPoint.X));
+							int endTime = grid.convertXtoTime((int)Math.Max(line.StartPoint.X, line.EndPoint.X));
 
-					// write out all ActionIcons
-					foreach(ActionIcon icon in line.Icons)
-					{
-						writer.WriteStartElement("command_event");
-						writer.WriteAttributeString("type", icon.Name);
-						writer.WriteAttributeString("time", grid.convertXtoTime(icon.Center.X).ToString());
-						writer.WriteAttributeString("device", d.Name);
-						writer.WriteEndElement();
+							int duration = endTime - startTime;
+
+							// if the devices is a dominant device and it has a positive slope
+							// or it is a non-dominant and has a negative slope
+							// it is an increase event
+							if ((line.slope < 0 && d.Hand == Hand.Dominant) || 
+								(line.slope > 0 && d.Hand == Hand.NonDominant))
+							{
+								writer.WriteStartElement("tension_increase");
+								writer.WriteAttributeString("time", endTime.ToString());
+							}
+							// everything else that isn't zero, even for non dominants is a decrease event
+							if ((line.slope > 0 && d.Hand == Hand.Dominant) || 
+								(line.slope < 0 && d.Hand == Hand.NonDominant))
+							{
+								writer.WriteStartElement("tension_decrease");
+								writer.WriteAttributeString("time", startTime.ToString());
+							}
+							writer.WriteAttributeString("scope", (grid.yScope(line.StartPoint.Y)).ToString());
+							writer.WriteAttributeString("duration", duration.ToString());
+							writer.WriteAttributeString("device", d.Name);
+							writer.WriteEndElement();
+						}
+
+						// write out all ActionIcons
+						foreach(ActionIcon icon in line.Icons)
+						{
+							writer.WriteStartElement("command_event");
+							writer.WriteAttributeString("type", icon.Name);
+							writer.WriteAttributeString("time", grid.convertXtoTime(icon.Center.X).ToString());
+							writer.WriteAttributeString("device", d.Name);
+							writer.WriteEndElement();
+						}
 					}
 				}
-			}
 
-			// write out special events
-			foreach(SpecialEvent ev in grid.SpecialEvents)
-			{
-				writer.WriteStartElement("special_event");
-				writer.WriteAttributeString("time", ev.Time.ToString());
-				writer.WriteAttributeString("text", ev.Text);
-				writer.WriteAttributeString("error", ev.IsError.ToString());
-				writer.WriteAttributeString("device", ev.Device.Name);
-				writer.WriteEndElement();
-			}
-
-			writer.WriteEndElement();
-
-			// write out the max speed graphs
-			foreach(SpeedGraph gr in grid.SpeedGraphs)
-			{
-				writer.WriteStartElement("max_speed_distribution");
-				writer.WriteAttributeString("device", gr.Device.Name);
-				foreach(PointF point in gr.RawPoints)
+				// write out special events
+				foreach(SpecialEvent ev in grid.SpecialEvents)
 				{
-					writer.WriteStartElement("data_entry");
-					writer.WriteAttributeString("x_value", point.X.ToString());
-					writer.WriteAttributeString("y_value", point.Y.ToString());
+					writer.WriteStartElement("special_event");
+					writer.WriteAttributeString("time", ev.Time.ToString());
+					writer.WriteAttributeString("text", ev.Text);
+					writer.WriteAttributeString("error", ev.IsError.ToString());
+					writer.WriteAttributeString("device", ev.Device.Name);
 					writer.WriteEndElement();
 				}
-				writer.WriteEndElement();
-			}
 
-			writer.WriteEndElement();
-			// close it up
-			writer.Flush();
-			writer.Close();
+				writer.WriteEndElement();
+
+				// write out the max speed graphs
+				foreach(SpeedGraph gr in grid.SpeedGraphs)
+				{
+					writer.WriteStartElement("max_speed_distribution");
+					writer.WriteAttributeString("device", gr.Device.Name);
+					foreach(PointF point in gr.RawPoints)
+					{
+						writer.WriteStartElement("data_entry");
+						writer.WriteAttributeString("x_value", point.X.ToString());
+						writer.WriteAttributeString("y_value", point.Y.ToString());
+						writer.WriteEndElement();
+					}
+					writer.WriteEndElement();
+				}
+
+				writer.WriteEndElement();
+				// close it up
+				writer.Flush();
+			}
+			finally
+			{
+				writer.Close();
+			}
 		}
 
 		/// <summary>

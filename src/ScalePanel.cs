@@ -30,6 +30,17 @@ namespace ExperiScope {
             dashPen.DashStyle = DashStyle.Dash;
         }
 
+        protected override void Dispose(bool disposing) {
+            if (disposing) {
+                Font.Dispose();
+                brush.Dispose();
+                thickPen.Dispose();
+                thinPen.Dispose();
+                dashPen.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         /* paints everything */
         protected override void OnPaint(PaintEventArgs e) {
             base.OnPaint(e);
@@ -56,6 +67,7 @@ namespace ExperiScope {
             graphics.DrawString(str, Font, brush,
                 new RectangleF(offsetX, offsetY + maxWidth / 2 - size.Width / 2,
                     15, maxWidth), drawFormat);
+            drawFormat.Dispose();
         }
         private void paintTicks(Graphics graphics, int xVal, float topY, float bottomY, bool boldTop, bool boldBottom) {
             float y = topY + Diagram.HeightDivision;
@@ -100,7 +112,7 @@ namespace ExperiScope {
                 paintNumbers(graphics, offsetX, smallest, top, bottom, true);
                 paintTicks(graphics, offsetX + 60, top, bottom, true, !grid.ContainsDomTask);
                 paintString(graphics, "Command", offsetX + 30,
-                    grid.FirstDomLineY - Diagram.HeightDivision / 2,
+                    grid.FirstDomLineY - Diagram.HeightDivision / 2 + offsetY,
                     grid.DomCommandHeight);
             }
         }
@@ -135,7 +147,7 @@ namespace ExperiScope {
                     paintTicks(graphics, offsetX + 60, top, bottom, true, !twoHandedGrid.ContainsNonDomCommand);
                 paintString(graphics, "Task", offsetX + 30,
                     top - Diagram.HeightDivision / 2,
-                    grid.DomTaskHeight);
+                    twoHandedGrid.NonDomTaskHeight);
             }
         }
         public void paintNonDomCommand(Graphics graphics, int offsetX, int offsetY) {
@@ -148,7 +160,7 @@ namespace ExperiScope {
                 paintTicks(graphics, offsetX + 60, top, twoHandedGrid.BottomY + offsetY, !twoHandedGrid.ContainsNonDomTask, true);
                 paintString(graphics, "Command", offsetX + 30,
                     top - Diagram.HeightDivision / 2,
-                    grid.DomCommandHeight);
+                    twoHandedGrid.NonDomCommandHeight);
             }
 
         }
@@ -158,8 +170,8 @@ namespace ExperiScope {
             bool two = grid is TwoHandedGrid;
             if (two) {
                 if ((grid.ContainsDomCommand || grid.ContainsDomTask) &&
-                    ((TwoHandedGrid)grid).ContainsNonDomTask ||
-                    ((TwoHandedGrid)grid).ContainsNonDomCommand)
+                    (((TwoHandedGrid)grid).ContainsNonDomTask ||
+                    ((TwoHandedGrid)grid).ContainsNonDomCommand))
                     if (grid.BottomDomLineY + Diagram.HeightDivision < grid.Height)
                         graphics.DrawLine(dashPen, 20 + offsetX, grid.BottomDomLineY +
                             Diagram.HeightDivision / 2 + offsetY, 50 + offsetX, grid.BottomDomLineY +

@@ -81,7 +81,7 @@ namespace ExperiScope
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return text.GetHashCode() ^ time.GetHashCode() ^ error.GetHashCode() ^ device.GetHashCode();
 		}
 
 		public SpecialEvent(float time, bool error, string text, Device deviceIn, System.Drawing.Pen pen)

@@ -68,6 +68,28 @@ namespace ExperiScope.Tests
         }
 
         [Fact]
+        public void TheGridMenuHidesTheSpeedGraphOfTheDeviceItNames()
+        {
+            string folder = Helpers.TempFolder();
+            string log = File.ReadAllText(Path.Combine(Helpers.Data, "menu_marking_user1.xml"));
+            int graph = log.IndexOf("  <graph_data");
+            File.WriteAllText(Path.Combine(folder, "pens.xml"), log.Insert(graph, log.Substring(graph).Replace("\"pen\"", "\"pen3\"").Replace("</command_diagram>", ""))
+                .Replace("<devices>", "<devices><pen3 hand=\"dominant\" start_intensity=\"0\" color=\"Green\"/>"));
+            TaxonomyWindow window = Helpers.Import(folder, Path.Combine(Helpers.TempFolder(), "s.xml"));
+            FileTreeNode pattern = Helpers.Find(window.Tree.Items, "menu", "marking", "correct", "kpkvlrrv");
+            pattern.selectAndView(window, new Diagram(), false);
+            Grid grid = pattern.GridsShown[0];
+            Assert.Equal(2, grid.SpeedGraphs.Count);
+
+            foreach (string name in new[] { "pen", "pen3" })
+            {
+                Helpers.Call(grid, typeof(Grid), "hideGraph_Click", new MenuItem("Hide " + name + " Speed Graph"), EventArgs.Empty);
+                Assert.Equal(new[] { name }, grid.SpeedGraphs.Where(speed => !speed.AllowPaint).Select(speed => speed.Device.Name));
+                Helpers.Call(grid, typeof(Grid), "hideGraph_Click", new MenuItem("Show " + name + " Speed Graph"), EventArgs.Empty);
+            }
+        }
+
+        [Fact]
         public void ClosingADiagramLetsItsNodeOpenItAnew()
         {
             TaxonomyWindow window = Imported();
@@ -169,6 +191,12 @@ namespace ExperiScope.Tests
             Helpers.Tool(0);
             Assert.Equal(50, grid.Left);
             Assert.Equal(-1, diagram.StationaryAlignmentX);
+
+            // the next ruler click sets a bar again, at the nearer tick
+            Helpers.Tool(4);
+            Helpers.Mouse(diagram.Ruler, typeof(Ruler), "OnMouseMove", MouseButtons.None, 202, 5);
+            Helpers.Mouse(diagram.Ruler, typeof(Ruler), "OnMouseDown", MouseButtons.Left, 202, 5);
+            Assert.Equal(204, diagram.StationaryAlignmentX);
         }
 
         [Fact]

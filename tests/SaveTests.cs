@@ -109,6 +109,8 @@ namespace ExperiScope.Tests
             XmlDocument xml = new XmlDocument();
             xml.Load(chosen);
             Assert.Equal("2", xml.DocumentElement["devices"]["button"].GetAttribute("start_intensity"));
+            // a point on the first non-dominant command row
+            Assert.Equal("0", grid.convertYToIntensity(16 * Diagram.HeightDivision));
         }
     }
 }
