@@ -43,6 +43,17 @@ namespace ExperiScope.Tests
             // the color button picks a color and keeps the tool
             Helpers.Tool(DrawingToolBar.ToolBar.Items.Count - 1);
             Assert.Equal(DrawType.SingleHanded, DrawingToolBar.ToolBar.IconSelected);
+
+            // a line up from the other hand into the task rows, ending where a command line starts:
+            // the attention shift is marked over the dominant hand
+            Helpers.Menu(window, "menuTwoHanded_Click");
+            Grid two = Helpers.LastDiagram.Grids[0];
+            Helpers.Drag(two, MouseButtons.Left, 126, 45, 196, 45);
+            Helpers.Drag(two, MouseButtons.Left, 126, 150, 126, 90);
+            Bitmap painted = new Bitmap(two.Width, two.Height);
+            using (Graphics graphics = Graphics.FromImage(painted))
+                two.PaintTo(graphics, 0, 0);
+            Assert.Equal(Color.LightBlue.ToArgb(), painted.GetPixel(121, 20).ToArgb());
         }
 
         [Fact]
